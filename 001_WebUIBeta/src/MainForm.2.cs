@@ -77,7 +77,7 @@ public partial class MainForm : Form
             case "backupOpen": OpenBackup(); break;
             case "backupDelete": DeleteBackups(root); break;
             case "openUrl": OpenUrl(root); break;
-            case "checkUpdate": CheckUpdateAsync(interactive: true); break;
+            case "checkUpdate": CheckUpdateAsync(manual: true); break;
             case "smoothRefresh": RefreshSmoothMotionAsync(); break;
             case "smoothApply": ApplySmoothMotionAsync(root); break;
             case "smoothReset": ResetSmoothMotionAsync(root); break;
@@ -111,7 +111,7 @@ public partial class MainForm : Form
             case "downloadLatest": DownloadFromGitHubAsync(_settings.GithubUrl, null); break;
             case "downloadPause": PauseDownload(); break;
             case "downloadResume": ResumeDownload(); break;
-            case "downloadCancel": CancelDownloadAsync(GetDownloadId(root)); break;
+            case "downloadCancel": CancelAndWaitDownloadAsync(GetDownloadId(root)); break;
             case "downloadOpenFolder": OpenDownloadFolder(GetDownloadId(root)); break;
             case "downloadClear": ClearDownloadRecord(GetDownloadId(root)); break;
             case "installDownloaded": InstallDownloadedUpdateAsync(GetDownloadId(root)); break;

@@ -683,7 +683,6 @@ public partial class MainForm : Form
     {
         using var dlg = new FolderBrowserDialog();
         dlg.Description = Lang("选择游戏文件夹，会自动识别里面的游戏 exe", "Select a game folder; the game exe inside will be detected automatically");
-        dlg.UseDescriptionForTitle = true;
         if (dlg.ShowDialog(this) != DialogResult.OK)
         {
             return;

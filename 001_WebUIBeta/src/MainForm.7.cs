@@ -253,7 +253,7 @@ public partial class MainForm : WinForms.Form
         // Mouse capture must be released before the system can take over the drag.
         ReleaseCapture();
         // WM_NCLBUTTONDOWN on HTCAPTION makes Windows treat the press as a title-bar drag.
-        SendMessage(Handle, 0xA1, 2, IntPtr.Zero);
+        SendMessage(Handle, 0xA1, (IntPtr)2, IntPtr.Zero);
     }
 
     private void ToggleMaximize()
