@@ -40,7 +40,11 @@ namespace Microsoft.Web.WebView2.WinForms
         private void OnFrame(byte[] jpeg)
         {
             Image image;
-            try { image = Image.FromStream(new MemoryStream(jpeg)); }
+            try
+            {
+                using var decoded = Image.FromStream(new MemoryStream(jpeg));
+                image = new Bitmap(decoded);
+            }
             catch { return; }
             if (!IsHandleCreated || IsDisposed) return;
             BeginInvoke(new Action(() =>
