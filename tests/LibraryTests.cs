@@ -80,7 +80,7 @@ public class LibraryTests
     public void Detect_offers_a_running_game_and_adds_the_one_picked()
     {
         string dir = TestUtil.NewDir("detect");
-        string exe = Path.Combine(dir, "Det", "Binaries", "Win64", "Det-Win64-Shipping.exe");
+        string exe = Path.Combine(dir, "Det", "DetGame", "Binaries", "Win64", "Det-Win64-Shipping.exe");
         Directory.CreateDirectory(Path.GetDirectoryName(exe)!);
         File.Copy("/bin/sleep", exe);
         using var game = Process.Start(new ProcessStartInfo(exe, "60") { UseShellExecute = false })!;
