@@ -20,10 +20,11 @@ public class LibraryTests
     }
 
     /// <summary>Runs an async private MainForm method to its end on the UI thread.</summary>
-    internal static List<GameInfo> WithForm(Action<MainForm> act)
+    internal static List<GameInfo> WithForm(Action<MainForm> act, params GameInfo[] initial)
     {
         var games = new List<GameInfo>();
-        File.Delete(Path.Combine(TestUtil.DataDir, "games_webui_beta.json"));
+        Directory.CreateDirectory(TestUtil.DataDir);
+        File.WriteAllText(Path.Combine(TestUtil.DataDir, "games_webui_beta.json"), System.Text.Json.JsonSerializer.Serialize(initial));
         TestUtil.Ui(() =>
         {
             using var form = new MainForm();
