@@ -5,10 +5,10 @@
 # issues a certificate for NAME. Usage: ca.sh NAME  -> prints the folder holding NAME.crt/.key
 set -euo pipefail
 name=$1
-dir=${DFGE_STUB_STATE:-/tmp/dfge-stubs}/ca
+dir=/tmp/dfge-stubs/ca
 mkdir -p "$dir"
 if [ ! -f "$dir/ca.crt" ]; then
-  openssl req -x509 -newkey rsa:2048 -nodes -days 365 -subj "/CN=DFGE stand-in CA" \
+  openssl req -x509 -newkey rsa:2048 -nodes -days 365 -subj "/CN=DFGE stand-in CA $(date +%s)" \
     -keyout "$dir/ca.key" -out "$dir/ca.crt" 2>/dev/null
 fi
 if ! cmp -s "$dir/ca.crt" /usr/local/share/ca-certificates/dfge-stub-ca.crt; then
