@@ -1,0 +1,62 @@
+using System.Diagnostics;
+using System.Text.Json;
+using DLSSFrameGenEnabler_WinUI3.Services;
+using Xunit;
+
+namespace Tests;
+
+public class CaptureTests
+{
+    private static JsonElement Json(object o) => JsonDocument.Parse(JsonSerializer.Serialize(o)).RootElement;
+
+    private static void Run(object f, string method, object message) =>
+        ((Task)TestUtil.Call(f, method, Json(message))!).GetAwaiter().GetResult();
+
+    private static T WaitFor<T>(Func<T> read, Func<T, bool> done)
+    {
+        T value = read();
+        for (int i = 0; i < 100 && !done(value); i++) { Thread.Sleep(100); value = read(); }
+        return value;
+    }
+
+    [Fact]
+    public void Settings_keep_the_keys_a_partial_message_leaves_out()
+    {
+        LibraryTests.WithForm(f =>
+        {
+            Run(f, "ApplyCaptureConfigAsync", new { frameGenMode = 2, mfgCount = 3, boost = 2, vsync = true });
+            var c = (CaptureHostService.CaptureConfig)TestUtil.Call(f, "ReadCaptureConfig", Json(new { mfgCount = "1", vsync = "0", boost = 2.5 }))!;
+            Assert.Equal((2, 1, 2, false), (c.FrameGenMode, c.MfgCount, c.Boost, c.VSync));
+            var saved = CaptureHostService.ReadConfig();
+            Assert.Equal((2, 3, 2, true), (saved.FrameGenMode, saved.MfgCount, saved.Boost, saved.VSync));
+        });
+    }
+
+    [Fact]
+    public void The_engine_captures_another_programs_window_reports_its_state_and_stops()
+    {
+        string feedback = Path.Combine(AppContext.BaseDirectory, "Feedback.exe");
+        using var other = Process.Start(new ProcessStartInfo("mono", "\"" + feedback + "\"") { UseShellExecute = false })!;
+        try
+        {
+            var window = WaitFor(() => CaptureHostService.GetSnapshot(true).Windows.FirstOrDefault(w => w.Pid == other.Id), w => w != null);
+            Assert.NotNull(window);
+            Assert.True(window!.Width > 0 && window.Height > 0);
+            Assert.False(CaptureHostService.ToggleOverlay().Ok);
+            var started = CaptureHostService.Start(new IntPtr(long.Parse(window.Hwnd)), new CaptureHostService.CaptureConfig { FrameGenMode = 2, MfgCount = 3 });
+            Assert.True(started.Ok, started.Message);
+            var s = WaitFor(() => CaptureHostService.GetSnapshot(false), x => x.CaptureFps > 0);
+            Assert.True(s.Running && s.StatusFresh && s.SourceOk && !s.LicenseOk);
+            Assert.Equal(window.Title, s.WindowTitle);
+            Assert.InRange(s.CaptureFps, 20, 70);
+            Assert.Equal(s.CaptureFps * 4, s.PresentFps, 1);
+            CaptureHostService.ToggleFocus();
+            Assert.False(WaitFor(() => CaptureHostService.GetSnapshot(false), x => !x.Focus).Focus);
+            Assert.Equal("覆盖层已隐藏", CaptureHostService.ToggleOverlay().Message);
+            Assert.Equal("外置捕获已停止", CaptureHostService.Stop().Message);
+            Assert.False(CaptureHostService.IsRunning);
+            Assert.Contains("command: focus", File.ReadAllText(CaptureHostService.LogFile));
+        }
+        finally { other.Kill(); }
+    }
+}
