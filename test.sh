@@ -8,9 +8,10 @@ packages=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //'
 runner="$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 home=$(mktemp -d)
 log=$(mktemp)
-export DFGE_STUB_STATE="$home" DFGE_GITHUB_RELEASES="$home/releases"
+export DFGE_STUB_STATE="$home" DFGE_GITHUB_RELEASES="$home/releases" DFGE_SMTP_MAILDIR="$home/mail"
 stubs/github/start.sh "$DFGE_GITHUB_RELEASES" || exit 1
-trap 'stubs/github/stop.sh' EXIT
+stubs/smtp/start.sh "$DFGE_SMTP_MAILDIR" || exit 1
+trap 'stubs/github/stop.sh; stubs/smtp/stop.sh' EXIT
 HOME="$home" PATH="$PWD/stubs/bin:$PATH" DFGE_SHELL_LOG="$home/shell.log" \
   xvfb-run -a mono "$runner" tests/bin/Tests.dll -noshadow "$@" 2>&1 | tee "$log"
 rc=${PIPESTATUS[0]}
