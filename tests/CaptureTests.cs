@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Text.Json;
 using DLSSFrameGenEnabler_WinUI3.Services;
 using Xunit;
 
@@ -7,11 +6,6 @@ namespace Tests;
 
 public class CaptureTests
 {
-    private static JsonElement Json(object o) => JsonDocument.Parse(JsonSerializer.Serialize(o)).RootElement;
-
-    private static void Run(object f, string method, object message) =>
-        ((Task)TestUtil.Call(f, method, Json(message))!).GetAwaiter().GetResult();
-
     private static T WaitFor<T>(Func<T> read, Func<T, bool> done)
     {
         T value = read();
@@ -24,8 +18,8 @@ public class CaptureTests
     {
         LibraryTests.WithForm(f =>
         {
-            Run(f, "ApplyCaptureConfigAsync", new { frameGenMode = 2, mfgCount = 3, boost = 2, vsync = true });
-            var c = (CaptureHostService.CaptureConfig)TestUtil.Call(f, "ReadCaptureConfig", Json(new { mfgCount = "1", vsync = "0", boost = 2.5 }))!;
+            TestUtil.Post(f, "ApplyCaptureConfigAsync", new { frameGenMode = 2, mfgCount = 3, boost = 2, vsync = true });
+            var c = (CaptureHostService.CaptureConfig)TestUtil.Call(f, "ReadCaptureConfig", TestUtil.Json(new { mfgCount = "1", vsync = "0", boost = 2.5 }))!;
             Assert.Equal((2, 1, 2, false), (c.FrameGenMode, c.MfgCount, c.Boost, c.VSync));
             var saved = CaptureHostService.ReadConfig();
             Assert.Equal((2, 3, 2, true), (saved.FrameGenMode, saved.MfgCount, saved.Boost, saved.VSync));

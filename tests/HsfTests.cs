@@ -1,5 +1,4 @@
 using System.IO.Compression;
-using System.Text.Json;
 using DLSSFrameGenEnabler_WinUI3.Models;
 using DLSSFrameGenEnabler_WinUI3.Services;
 using WebUI.Beta;
@@ -23,9 +22,6 @@ public class HsfTests
         return new GameInfo { Name = name, GamePath = dir, ExePath = Path.Combine(dir, name + ".exe") };
     }
 
-    private static void Run(MainForm f, string method, object message) =>
-        ((Task)TestUtil.Call(f, method, JsonDocument.Parse(JsonSerializer.Serialize(message)).RootElement)!).GetAwaiter().GetResult();
-
     private static GameInfo First(MainForm f) => TestUtil.Field<List<GameInfo>>(f, "_games")[0];
 
     [Fact]
@@ -38,7 +34,7 @@ public class HsfTests
         LibraryTests.WithForm(f =>
         {
             foreach (var g in TestUtil.Field<List<GameInfo>>(f, "_games"))
-                Run(f, "InstallHsfAsync", new { exe = g.ExePath });
+                TestUtil.Post(f, "InstallHsfAsync", new { exe = g.ExePath });
             var s64 = HsfService.GetStatus(g64.ExePath, g64);
             Assert.True(s64.Installed);
             Assert.Equal(("x64", "dx12", "dxgi.dll", "zh-CN"), (s64.Arch, s64.Api, s64.ReShadeProxy, s64.InstalledLanguage));
@@ -48,13 +44,13 @@ public class HsfTests
             Assert.Equal(("x86", "d3d9.dll"), (s32.Arch, s32.ReShadeProxy));
             Assert.True(File.Exists(Path.Combine(g32.GamePath, "HSF.addon32")));
 
-            Run(f, "SwitchHsfLanguageAsync", new { exe = g64.ExePath, lang = "en-US" });
+            TestUtil.Post(f, "SwitchHsfLanguageAsync", new { exe = g64.ExePath, lang = "en-US" });
             Assert.Equal("en-US", HsfService.GetStatus(g64.ExePath, g64).InstalledLanguage);
             Assert.Equal(2, SettingsService.Instance.HsfMenuLanguage);
 
-            Run(f, "InstallHsfMfgAsync", new { exe = g64.ExePath });
+            TestUtil.Post(f, "InstallHsfMfgAsync", new { exe = g64.ExePath });
             Assert.True(HsfService.GetStatus(g64.ExePath, g64).MfgUnlockerInstalled);
-            Run(f, "RestoreHsfAsync", new { exe = g64.ExePath });
+            TestUtil.Post(f, "RestoreHsfAsync", new { exe = g64.ExePath });
             Assert.Equal("the game's own dxgi", File.ReadAllText(Path.Combine(g64.GamePath, "dxgi.dll")));
             Assert.False(File.Exists(Path.Combine(g64.GamePath, "HSF.addon64")));
             Assert.False(Directory.Exists(Path.Combine(g64.GamePath, "HSF")));
@@ -75,14 +71,14 @@ public class HsfTests
             Assert.False(HsfService.Install(First(f)).Success);
             File.Delete(Path.Combine(g.GamePath, "d3d11.dll"));
 
-            TestUtil.Call(f, "SetHsfInstallMode", JsonDocument.Parse(JsonSerializer.Serialize(new { exe = g.ExePath, mode = "bin" })).RootElement);
+            TestUtil.Call(f, "SetHsfInstallMode", TestUtil.Json(new { exe = g.ExePath, mode = "bin" }));
             Assert.Equal("auto", First(f).HsfInstallMode);
             Directory.CreateDirectory(Path.Combine(g.GamePath, "bin"));
-            TestUtil.Call(f, "SetHsfInstallMode", JsonDocument.Parse(JsonSerializer.Serialize(new { exe = g.ExePath, mode = "bin" })).RootElement);
+            TestUtil.Call(f, "SetHsfInstallMode", TestUtil.Json(new { exe = g.ExePath, mode = "bin" }));
             Assert.Equal("bin", First(f).HsfInstallMode);
-            Run(f, "InstallHsfAsync", new { exe = g.ExePath });
+            TestUtil.Post(f, "InstallHsfAsync", new { exe = g.ExePath });
             Assert.True(File.Exists(Path.Combine(g.GamePath, "bin", "HSF.addon64")));
-            TestUtil.Call(f, "SetHsfInstallMode", JsonDocument.Parse(JsonSerializer.Serialize(new { exe = g.ExePath, mode = "root" })).RootElement);
+            TestUtil.Call(f, "SetHsfInstallMode", TestUtil.Json(new { exe = g.ExePath, mode = "root" }));
             Assert.Equal("bin", First(f).HsfInstallMode);
         }, g);
     }

@@ -1,4 +1,3 @@
-using System.Text.Json;
 using DLSSFrameGenEnabler_WinUI3.Models;
 using DLSSFrameGenEnabler_WinUI3.Services;
 using Microsoft.Win32;
@@ -32,9 +31,6 @@ public class PatchingTests
         task.GetAwaiter().GetResult();
     }
 
-    private static void Message(MainForm form, string method, object message) =>
-        TestUtil.Call(form, method, JsonDocument.Parse(JsonSerializer.Serialize(message)).RootElement);
-
     private static GameInfo Game(MainForm form) => TestUtil.Field<List<GameInfo>>(form, "_games")[0];
 
     private static string Text(GameInfo g, string file) => File.ReadAllText(Path.Combine(g.GamePath, file));
@@ -57,7 +53,7 @@ public class PatchingTests
             Act(f, "frame", g, "advanced", "mfg");
             Assert.True(File.Exists(Path.Combine(g.GamePath, "version.dll")));
             Assert.Equal("高级模式", Game(f).FrameGenMode);
-            Message(f, "ApplyConfigName", new { exe = g.ExePath, name = "winmm" });
+            TestUtil.Call(f, "ApplyConfigName", TestUtil.Json(new { exe = g.ExePath, name = "winmm" }));
             Assert.True(File.Exists(Path.Combine(g.GamePath, "winmm.dll")));
             Act(f, "frame", g, "yes");
             Assert.False(File.Exists(Path.Combine(g.GamePath, "winmm.dll")));
@@ -74,7 +70,7 @@ public class PatchingTests
         {
             Act(f, "frame", g, "advanced", "sm86");
             Assert.Equal("version.dll", FilePatcher.DetectSm86Proxy(g.GamePath));
-            Message(f, "SaveSm86", new { exe = g.ExePath, proxy = "dxgi.dll", values = new Dictionary<string, string> { ["FrameGeneration.MaxGeneratedFrames"] = "2", ["XeSSFG.UseHudless"] = "On" } });
+            TestUtil.Call(f, "SaveSm86", TestUtil.Json(new { exe = g.ExePath, proxy = "dxgi.dll", values = new Dictionary<string, string> { ["FrameGeneration.MaxGeneratedFrames"] = "2", ["XeSSFG.UseHudless"] = "On" } }));
             Assert.Equal("dxgi.dll", FilePatcher.DetectSm86Proxy(g.GamePath));
             Assert.False(File.Exists(Path.Combine(g.GamePath, "version.dll")));
             var cfg = SM86IniConfig.Read(ini);
@@ -83,7 +79,7 @@ public class PatchingTests
             Assert.Equal("DLSS", cfg["FrameGeneration.Engine"]);
             Assert.Contains("; DLSS or XeSS", File.ReadAllText(ini));
             Assert.False(FilePatcher.SwitchSm86Proxy(g.GamePath, "evil.dll", out _));
-            Message(f, "ResetSm86", new { exe = g.ExePath });
+            TestUtil.Call(f, "ResetSm86", TestUtil.Json(new { exe = g.ExePath }));
             Assert.Equal("3", SM86IniConfig.Read(ini)["FrameGeneration.MaxGeneratedFrames"]);
             Act(f, "frame", g, "yes");
             Assert.False(File.Exists(Path.Combine(g.GamePath, "dxgi.dll")));
@@ -139,7 +135,7 @@ public class PatchingTests
             var files = FilePatcher.GetTroubleshootFiles(Game(f));
             Assert.Contains(("sl.interposer.dll", true), files);
             Assert.Contains(("nvngx_dlss.dll", false), files);
-            Message(f, "RunTroubleshoot", new { exe = g.ExePath, files = new[] { "nvngx_dlss.dll", "../evil.dll", "sl.common.dll" } });
+            TestUtil.Call(f, "RunTroubleshoot", TestUtil.Json(new { exe = g.ExePath, files = new[] { "nvngx_dlss.dll", "../evil.dll", "sl.common.dll" } }));
             Assert.Contains("troubleshooting", Text(g, "nvngx_dlss.dll"));
             Act(f, "frame", g, "yes");
             Assert.Equal("original dlss", Text(g, "nvngx_dlss.dll"));
@@ -148,7 +144,7 @@ public class PatchingTests
             string outside = Path.Combine(AppContext.BaseDirectory, "backupOld");
             Directory.CreateDirectory(Path.Combine(backup, "Old Game"));
             Directory.CreateDirectory(outside);
-            Message(f, "DeleteBackups", new { dirs = new[] { "Old Game", "../backupOld", "." } });
+            TestUtil.Call(f, "DeleteBackups", TestUtil.Json(new { dirs = new[] { "Old Game", "../backupOld", "." } }));
             Assert.False(Directory.Exists(Path.Combine(backup, "Old Game")));
             Assert.True(Directory.Exists(outside));
             Assert.True(Directory.Exists(backup));

@@ -7,9 +7,6 @@ namespace Tests;
 
 public class SmoothMotionTests
 {
-    private static void Run(object f, string method, object message) =>
-        ((Task)TestUtil.Call(f, method, JsonDocument.Parse(JsonSerializer.Serialize(message)).RootElement)!).GetAwaiter().GetResult();
-
     [Fact]
     public void Apply_reads_back_and_resets_through_the_driver_stand_in()
     {
@@ -21,7 +18,7 @@ public class SmoothMotionTests
         var other = new SmoothMotionNvapi.GameRef("/games/other/Other.exe", "Other");
         LibraryTests.WithForm(f =>
         {
-            Run(f, "ApplySmoothMotionAsync", new { exe = g.ExePath, enabled = true, apis = 7 });
+            TestUtil.Post(f, "ApplySmoothMotionAsync", new { exe = g.ExePath, enabled = true, apis = 7 });
             var states = SmoothMotionNvapi.ReadGames([new SmoothMotionNvapi.GameRef(g.ExePath, g.Name), other]);
             Assert.Equal(("Smooth Game", true, true, 7), (states[0].ProfileName, states[0].ProfileFound, states[0].Enabled, states[0].ApiMask));
             Assert.False(states[1].ProfileFound);
@@ -31,7 +28,7 @@ public class SmoothMotionTests
             var state = SmoothMotionNvapi.ReadGames([new SmoothMotionNvapi.GameRef(g.ExePath, g.Name)])[0];
             Assert.Equal((false, 2), (state.Enabled, state.ApiMask));
 
-            Run(f, "ResetSmoothMotionAsync", new { exe = g.ExePath });
+            TestUtil.Post(f, "ResetSmoothMotionAsync", new { exe = g.ExePath });
             state = SmoothMotionNvapi.ReadGames([new SmoothMotionNvapi.GameRef(g.ExePath, g.Name)])[0];
             Assert.Equal((true, false, 7), (state.ProfileFound, state.Enabled, state.ApiMask));
         }, g);

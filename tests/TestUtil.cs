@@ -25,6 +25,13 @@ internal static class TestUtil
         return (T)type.GetField(name, Any)!.GetValue(target is Type ? null : target)!;
     }
 
+    /// <summary>A page message as the host receives it.</summary>
+    public static System.Text.Json.JsonElement Json(object message) =>
+        System.Text.Json.JsonDocument.Parse(System.Text.Json.JsonSerializer.Serialize(message)).RootElement;
+
+    /// <summary>Hands a page message to an async MainForm handler and waits for it.</summary>
+    public static void Post(object form, string method, object message) => ((Task)Call(form, method, Json(message))!).GetAwaiter().GetResult();
+
     public static string DataDir => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "DLSSFrameGenEnabler");
 
     public static string NewDir(string name)

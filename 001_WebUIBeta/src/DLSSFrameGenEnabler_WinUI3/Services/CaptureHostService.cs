@@ -205,14 +205,7 @@ namespace DLSSFrameGenEnabler_WinUI3.Services
             return new Result { Ok = true, Message = message };
         }
 
-        private static Dictionary<string, string> ReadIni()
-        {
-            var d = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-            if (File.Exists(ConfigPath))
-                foreach (var line in File.ReadAllLines(ConfigPath))
-                    if (line.IndexOf('=') > 0) d[line.Substring(0, line.IndexOf('=')).Trim()] = line.Substring(line.IndexOf('=') + 1).Trim();
-            return d;
-        }
+        private static Dictionary<string, string> ReadIni() => SM86IniConfig.ReadKeys(ConfigPath);
 
         private static void WriteConfig(CaptureConfig c, string? language)
         {

@@ -144,7 +144,7 @@ namespace DLSSFrameGenEnabler_WinUI3.Services
                 s.ReShadeKind = record != null ? "HSF" : "external";
             }
             string addon = Path.Combine(s.InstallDir, s.Arch == "x86" ? "HSF.addon32" : "HSF.addon64");
-            var ini = ReadIni(Path.Combine(s.InstallDir, "HSF", "HSF.ini"));
+            var ini = SM86IniConfig.ReadKeys(Path.Combine(s.InstallDir, "HSF", "HSF.ini"));
             s.Installed = record != null && record.Added.Concat(record.Replaced).All(File.Exists);
             s.Partial = !s.Installed && (record != null || File.Exists(addon));
             s.Conflict = record == null && s.ReShadePresent;
@@ -156,9 +156,10 @@ namespace DLSSFrameGenEnabler_WinUI3.Services
             s.LumeniteDetected = FindFiles(shaders, "*Lumenite*").Any();
             s.FlowSourceName = s.LaunchPadInstalled ? "iMMERSE LaunchPad" : s.LumeniteDetected ? "Lumenite" : "";
             s.MfgUnlockerInstalled = File.Exists(Path.Combine(s.InstallDir, "HSF", "mods", "MFG-Unlocker.dll"));
-            s.CanInstall = !s.Installed && !s.Conflict && s.Arch != "" && GetPackageInfo().Ready;
+            var pkg = GetPackageInfo();
+            s.CanInstall = !s.Installed && !s.Conflict && s.Arch != "" && pkg.Ready;
             s.CanInstallLaunchPad = s.Installed && !s.LaunchPadInstalled;
-            s.CanInstallMfgUnlocker = s.Installed && !s.MfgUnlockerInstalled && GetPackageInfo().MfgUnlockerReady;
+            s.CanInstallMfgUnlocker = s.Installed && !s.MfgUnlockerInstalled && pkg.MfgUnlockerReady;
             s.Message = s.Conflict ? "检测到其他 ReShade（" + proxy + "），请先移除后再安装 HSF"
                 : s.Installed ? (s.LanguageMismatch ? "HSF 已安装，菜单语言与设置不一致" : "HSF 已安装")
                 : s.Partial ? "HSF 文件不完整，请还原后重新安装"
@@ -332,14 +333,6 @@ namespace DLSSFrameGenEnabler_WinUI3.Services
 
         private static void SaveRecord(string dir, InstallRecord record) =>
             File.WriteAllText(Path.Combine(dir, "HSF", "hsf-install.json"), System.Text.Json.JsonSerializer.Serialize(record));
-
-        private static Dictionary<string, string> ReadIni(string file)
-        {
-            var d = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-            foreach (var line in File.Exists(file) ? File.ReadAllLines(file) : [])
-                if (line.IndexOf('=') > 0) d[line.Substring(0, line.IndexOf('=')).Trim()] = line.Substring(line.IndexOf('=') + 1).Trim();
-            return d;
-        }
 
         private static string ReadText(string file)
         {

@@ -24,6 +24,15 @@ namespace DLSSFrameGenEnabler_WinUI3.Services
             return values;
         }
 
+        /// <summary>Every key=value line of an ini file whatever its section; empty when the file is missing.</summary>
+        internal static Dictionary<string, string> ReadKeys(string iniPath)
+        {
+            var d = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            foreach (var line in File.Exists(iniPath) ? File.ReadAllLines(iniPath) : [])
+                if (line.IndexOf('=') > 0) d[line.Substring(0, line.IndexOf('=')).Trim()] = line.Substring(line.IndexOf('=') + 1).Trim();
+            return d;
+        }
+
         /// <summary>Writes each key into its section; every other line is kept as it was.</summary>
         public static void Apply(string iniPath, Dictionary<string, string> values)
         {
