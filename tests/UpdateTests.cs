@@ -1,4 +1,8 @@
+using System.Diagnostics;
 using System.IO.Compression;
+using System.Net.Http;
+using System.Net.WebSockets;
+using System.Text;
 using System.Text.Json;
 using WebUI.Beta;
 using Xunit;
@@ -78,7 +82,7 @@ public class UpdateTests
     {
         string releases = Environment.GetEnvironmentVariable("DFGE_GITHUB_RELEASES") ?? "";
         Assert.True(Directory.Exists(releases), "the GitHub stand-in is not running (test.sh starts it)");
-        string rel = Path.Combine(releases, "v9.0.0");
+        string rel = Path.Combine(releases, "ALNOREX", "DLSS-FrameGen-Enabler-and-DLSS5", "v9.0.0");
         Directory.CreateDirectory(rel);
         File.WriteAllText(Path.Combine(rel, "prerelease"), "");
         File.WriteAllText(Path.Combine(rel, "Full_9.0.0.zip"), "full");
@@ -112,6 +116,75 @@ public class UpdateTests
         {
             Directory.Delete(rel, true);
             if (File.Exists(target)) File.Delete(target);
+        }
+    }
+
+    private static readonly string PortFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DLSSFrameGenEnabler", "WebView2", "DevToolsActivePort");
+
+    /// <summary>
+    /// Runs a script in the page of a program started apart, through the DevTools port its
+    /// browser writes (any port but skipPort), and gives that port.
+    /// </summary>
+    private static int Evaluate(int skipPort, string script)
+    {
+        using var http = new HttpClient();
+        for (int i = 0; ; i++)
+        {
+            try
+            {
+                int port = int.Parse(File.ReadAllLines(PortFile)[0]);
+                if (port == skipPort) throw new InvalidOperationException("the browser of the program that closed");
+                using var list = JsonDocument.Parse(http.GetStringAsync($"http://127.0.0.1:{port}/json/list").Result);
+                var page = list.RootElement.EnumerateArray().First(t => t.GetProperty("url").GetString()!.StartsWith("https://app.local/"));
+                using var socket = new ClientWebSocket();
+                socket.ConnectAsync(new Uri(page.GetProperty("webSocketDebuggerUrl").GetString()!), CancellationToken.None).Wait();
+                byte[] call = JsonSerializer.SerializeToUtf8Bytes(new { id = 1, method = "Runtime.evaluate", @params = new { expression = script } });
+                socket.SendAsync(new ArraySegment<byte>(call), WebSocketMessageType.Text, true, CancellationToken.None).Wait();
+                var reply = new byte[1 << 16];
+                var received = socket.ReceiveAsync(new ArraySegment<byte>(reply), CancellationToken.None).Result;
+                if (Encoding.UTF8.GetString(reply, 0, received.Count).Contains("exceptionDetails")) throw new InvalidOperationException("the page is not ready");
+                return port;
+            }
+            catch when (i < 900) { Thread.Sleep(100); }
+        }
+    }
+
+    [Fact]
+    public void Install_now_closes_the_program_and_its_installer_copy_replaces_the_files_and_starts_it_again()
+    {
+        string built = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "out", "DLSS5+MFG Enable"));
+        string inner = Path.Combine(TestUtil.NewDir("update"), "DLSS5+MFG Enable");
+        foreach (var file in Directory.GetFiles(built, "*", SearchOption.AllDirectories))
+        {
+            string to = Path.Combine(inner, file.Substring(built.Length + 1));
+            Directory.CreateDirectory(Path.GetDirectoryName(to)!);
+            File.Copy(file, to);
+        }
+        string rel = Path.Combine(Environment.GetEnvironmentVariable("DFGE_GITHUB_RELEASES") ?? "", "ALNOREX", "DLSS-FrameGen-Enabler-and-DLSS5", "v9.1.0");
+        Directory.CreateDirectory(rel);
+        File.WriteAllText(Path.Combine(rel, "prerelease"), "");
+        using (var zip = ZipFile.Open(Path.Combine(rel, "DLSS5_update_9.1.0.zip"), ZipArchiveMode.Create))
+        {
+            zip.CreateEntryFromFile(Path.Combine(built, "WebUI_Beta.exe"), "DLSS5+MFG Enable/WebUI_Beta.exe");
+            using var w = new StreamWriter(zip.CreateEntry("DLSS5+MFG Enable/wwwroot/index.html").Open());
+            w.Write(File.ReadAllText(Path.Combine(built, "wwwroot", "index.html")) + "<!-- 9.1.0 -->");
+        }
+        File.Delete(PortFile);
+        using var app = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(inner, "WebUI_Beta.exe") + "\"") { UseShellExecute = false, WorkingDirectory = inner })!;
+        try
+        {
+            // Every dialog takes its first choice: the download, then "Install now".
+            int port = Evaluate(0, "chrome.webview.addEventListener('message', function (e) { if (e.data.type === 'dialog') chrome.webview.postMessage({ type: 'dialogResult', id: e.data.id, value: e.data.options[0].value }); });" +
+                "chrome.webview.postMessage({ type: 'downloadLatest' });");
+            Assert.True(app.WaitForExit(60000), "the program did not close for the installer");
+            // The updated program comes up with its own page; closing it ends the test.
+            Evaluate(port, "chrome.webview.postMessage({ type: 'close' })");
+            Assert.EndsWith("<!-- 9.1.0 -->", File.ReadAllText(Path.Combine(inner, "wwwroot", "index.html")));
+        }
+        finally
+        {
+            if (!app.HasExited) app.Kill();
+            Directory.Delete(rel, true);
         }
     }
 }

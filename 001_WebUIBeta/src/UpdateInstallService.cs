@@ -410,6 +410,15 @@ namespace WebUI.Beta
             // The installer runs from a copy, so the original executable is not in use and can be
             // overwritten.
             File.Copy(sourceExe, installerExe, true);
+            // The copy loads its assemblies and configuration from its own folder.
+            foreach (string dll in Directory.GetFiles(Path.GetDirectoryName(sourceExe) ?? "", "*.dll"))
+            {
+                File.Copy(dll, Path.Combine(tempDirectory, Path.GetFileName(dll)), true);
+            }
+            if (File.Exists(sourceExe + ".config"))
+            {
+                File.Copy(sourceExe + ".config", installerExe + ".config", true);
+            }
             var startInfo = new ProcessStartInfo
             {
                 FileName = installerExe,
