@@ -88,7 +88,7 @@ public class LibraryTests
         try
         {
             Thread.Sleep(300);
-            Assert.Contains(ProcessDetector.GetRunningGames(), p => p.ExePath == exe);
+            Assert.Equal("Det", ProcessDetector.GetRunningGames().Single(p => p.ExePath == exe).GameName);
             var games = WithForm(f =>
             {
                 var task = (Task)TestUtil.Call(f, "DetectRunningAsync")!;

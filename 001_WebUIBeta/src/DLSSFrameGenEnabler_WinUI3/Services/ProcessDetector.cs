@@ -37,7 +37,7 @@ namespace DLSSFrameGenEnabler_WinUI3.Services
                     int score = Score(path);
                     if (score <= 0) continue;
                     string title = "";
-                    try { title = p.MainWindowTitle ?? ""; } catch { }
+                    try { if (p.MainWindowHandle != IntPtr.Zero) title = p.MainWindowTitle ?? ""; } catch { }
                     if (title.Length > 0) score++;
                     found.Add((new GameProcessInfo
                     {
