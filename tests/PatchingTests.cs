@@ -16,6 +16,7 @@ public class PatchingTests
         File.WriteAllText(Path.Combine(dir, "game.exe"), "MZ");
         File.WriteAllText(Path.Combine(dir, "nvngx_dlssg.dll"), "original dlssg");
         File.WriteAllText(Path.Combine(dir, "nvngx_dlss.dll"), "original dlss");
+        File.WriteAllText(Path.Combine(dir, "version.dll"), "original version");
         return new GameInfo { Name = name + Guid.NewGuid().ToString("N").Substring(0, 6), GamePath = dir, ExePath = Path.Combine(dir, "game.exe"), SupportsFrameGen = true };
     }
 
@@ -35,6 +36,8 @@ public class PatchingTests
 
     private static string Text(GameInfo g, string file) => File.ReadAllText(Path.Combine(g.GamePath, file));
 
+    private static void Refresh(MainForm form) => ((Task)TestUtil.Call(form, "RefreshStatusAsync")!).GetAwaiter().GetResult();
+
     [Fact]
     public void Frame_generation_schemes_install_back_up_and_restore()
     {
@@ -51,12 +54,17 @@ public class PatchingTests
             Assert.False(FilePatcher.RestoreFrameGen(Game(f)));
 
             Act(f, "frame", g, "advanced", "mfg");
-            Assert.True(File.Exists(Path.Combine(g.GamePath, "version.dll")));
+            Assert.StartsWith("Placeholder for version.dll", Text(g, "version.dll"));
             Assert.Equal("高级模式", Game(f).FrameGenMode);
+            // The patch's version.dll had replaced the game's own: the rename puts that one back.
             TestUtil.Call(f, "ApplyConfigName", TestUtil.Json(new { exe = g.ExePath, name = "winmm" }));
-            Assert.True(File.Exists(Path.Combine(g.GamePath, "winmm.dll")));
+            Assert.StartsWith("Placeholder for version.dll", Text(g, "winmm.dll"));
+            Assert.Equal("original version", Text(g, "version.dll"));
+            Refresh(f);
+            Assert.True(Game(f).FrameGenEnabled);
             Act(f, "frame", g, "yes");
             Assert.False(File.Exists(Path.Combine(g.GamePath, "winmm.dll")));
+            Assert.Equal("original version", Text(g, "version.dll"));
             Assert.Equal("original dlssg", Text(g, "nvngx_dlssg.dll"));
         }, g);
     }
@@ -72,7 +80,9 @@ public class PatchingTests
             Assert.Equal("version.dll", FilePatcher.DetectSm86Proxy(g.GamePath));
             TestUtil.Call(f, "SaveSm86", TestUtil.Json(new { exe = g.ExePath, proxy = "dxgi.dll", values = new Dictionary<string, string> { ["FrameGeneration.MaxGeneratedFrames"] = "2", ["XeSSFG.UseHudless"] = "On" } }));
             Assert.Equal("dxgi.dll", FilePatcher.DetectSm86Proxy(g.GamePath));
-            Assert.False(File.Exists(Path.Combine(g.GamePath, "version.dll")));
+            Assert.Equal("original version", Text(g, "version.dll"));
+            Refresh(f);
+            Assert.True(Game(f).FrameGenEnabled);
             var cfg = SM86IniConfig.Read(ini);
             Assert.Equal("2", cfg["FrameGeneration.MaxGeneratedFrames"]);
             Assert.Equal("On", cfg["XeSSFG.UseHudless"]);
@@ -106,8 +116,8 @@ public class PatchingTests
                 Assert.True(Game(f).Dlss5Enabled);
                 Assert.Contains("x86 build", Text(g, "bin/d3d9.dll"));
                 Assert.Contains("RTX 50", Text(g, "bin/GITC_NR.onnx"));
-                Assert.True(GameScanner.CheckDX9DLSS5Enabled(g.GamePath, g.GamePath));
-                Assert.False(GameScanner.CheckDLSS5Enabled(g.GamePath, g.GamePath));
+                Refresh(f);
+                Assert.True(Game(f).Dlss5Enabled && Game(f).Dx9Dlss5Enabled);
 
                 Act(f, "frame", g, "classic");
                 Act(f, "restore", g, "yes");
@@ -118,7 +128,7 @@ public class PatchingTests
                 Act(f, "dlss5", g, "dx12", "40");
                 Assert.True(File.Exists(Path.Combine(g.GamePath, "dxgi.dll")));
                 File.Delete(Path.Combine(g.GamePath, "dxgi.dll"));
-                ((Task)TestUtil.Call(f, "RefreshStatusAsync")!).GetAwaiter().GetResult();
+                Refresh(f);
                 Assert.False(Game(f).Dlss5Enabled);
             }, g);
         }

@@ -89,8 +89,7 @@ namespace DLSSFrameGenEnabler_WinUI3.Services
             File.Move(from, to);
             foreach (var (game, record) in FindRecordsWithGame(FrameGenRecord).Where(x => SamePath(x.Record.ExeDir, gameDir)))
             {
-                Rename(record, from, to);
-                record.Proxy = target;
+                Rename(game, record, from, to);
                 SaveRecord(game, FrameGenRecord, record);
             }
             message = "";
@@ -101,7 +100,7 @@ namespace DLSSFrameGenEnabler_WinUI3.Services
         public static void RecordConfigNameRename(GameInfo game, string oldPath, string newPath)
         {
             var record = LoadRecord(game, FrameGenRecord) ?? new PatchRecord { ExeDir = ExeDir(game) };
-            Rename(record, oldPath, newPath);
+            Rename(game, record, oldPath, newPath);
             SaveRecord(game, FrameGenRecord, record);
         }
 
@@ -199,11 +198,19 @@ namespace DLSSFrameGenEnabler_WinUI3.Services
             return true;
         }
 
-        private static void Rename(PatchRecord record, string oldPath, string newPath)
+        /// <summary>
+        /// The patch file (the SM86 proxy, if the record has one) now stands under newPath; a game
+        /// file it had replaced at oldPath goes back in place from its backup, so every file the
+        /// record names exists again.
+        /// </summary>
+        private static void Rename(GameInfo game, PatchRecord record, string oldPath, string newPath)
         {
             int i = record.Added.FindIndex(f => SamePath(f, oldPath));
             if (i >= 0) record.Added[i] = newPath;
             else record.Added.Add(newPath);
+            if (record.Proxy.Length > 0) record.Proxy = Path.GetFileName(newPath);
+            string saved = Path.Combine(GameBackupDir(game), FrameGenRecord, Path.GetFileName(oldPath));
+            if (record.Replaced.Any(f => SamePath(f, oldPath)) && File.Exists(saved)) File.Copy(saved, oldPath, true);
         }
 
         private static string ExeDir(GameInfo game) => Path.GetDirectoryName(game.ExePath) ?? game.GamePath;

@@ -125,7 +125,7 @@ namespace DLSSFrameGenEnabler_WinUI3.Services
 
         public static bool CheckFrameGenEnabled(string gamePath, string exeDir) => FilePatcher.IsInstalled(exeDir, FilePatcher.FrameGenRecord, null);
 
-        public static bool CheckDLSS5Enabled(string gamePath, string exeDir) => FilePatcher.IsInstalled(exeDir, FilePatcher.Dlss5Record, false);
+        public static bool CheckDLSS5Enabled(string gamePath, string exeDir) => FilePatcher.IsInstalled(exeDir, FilePatcher.Dlss5Record, null);
 
         public static bool CheckDX9DLSS5Enabled(string gamePath, string exeDir) => FilePatcher.IsInstalled(exeDir, FilePatcher.Dlss5Record, true);
 
