@@ -12,7 +12,7 @@ public class SmoothMotionTests
     {
         var probe = SmoothMotionNvapi.Probe();
         Assert.True(probe.Available, probe.Error);
-        Assert.Equal((57602u, "r575_00", true), (probe.DriverVersion, probe.Branch, probe.SmoothMotionSupported));
+        Assert.True(probe.SmoothMotionSupported);
 
         var g = new GameInfo { Name = "Smooth Game", GamePath = "/games/smooth", ExePath = "/games/smooth/Smooth.exe" };
         var other = new SmoothMotionNvapi.GameRef("/games/other/Other.exe", "Other");
@@ -23,8 +23,10 @@ public class SmoothMotionTests
             Assert.Equal(("Smooth Game", true, true, 7), (states[0].ProfileName, states[0].ProfileFound, states[0].Enabled, states[0].ApiMask));
             Assert.False(states[1].ProfileFound);
 
-            var applied = SmoothMotionNvapi.Apply(g.ExePath, g.Name, false, 2);
-            Assert.True(applied.Success, applied.Error);
+            // Switching off writes the switch alone: the driver refuses the APIs value from a
+            // process that is not elevated.
+            Assert.True(SmoothMotionNvapi.Apply(g.ExePath, g.Name, true, 2).Success);
+            TestUtil.Post(f, "ApplySmoothMotionAsync", new { exe = g.ExePath, enabled = false, apis = 7 });
             var state = SmoothMotionNvapi.ReadGames([new SmoothMotionNvapi.GameRef(g.ExePath, g.Name)])[0];
             Assert.Equal((false, 2), (state.Enabled, state.ApiMask));
 

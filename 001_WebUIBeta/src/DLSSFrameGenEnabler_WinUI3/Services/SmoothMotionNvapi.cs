@@ -227,7 +227,7 @@ namespace DLSSFrameGenEnabler_WinUI3.Services
                 IntPtr profile = session.FindOrCreate(exePath, name);
                 result.ProfileName = session.ProfileName(profile);
                 Check(session.Set(profile, SmoothMotionEnableId, enabled ? 1u : 0u), "写入 Smooth Motion 开关");
-                Check(session.Set(profile, SmoothMotionApisId, (uint)apiMask), "写入 Enabled APIs");
+                if (enabled) Check(session.Set(profile, SmoothMotionApisId, (uint)apiMask), "写入 Enabled APIs");
                 session.Save();
                 result.Success = true;
             }
