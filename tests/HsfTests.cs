@@ -87,7 +87,7 @@ public class HsfTests
     public void LaunchPad_downloads_from_the_releases_api_and_stops_on_cancel()
     {
         string releases = Environment.GetEnvironmentVariable("DFGE_GITHUB_RELEASES") ?? "";
-        string rel = Path.Combine(releases, "v6.4.0");
+        string rel = Path.Combine(releases, "martymcmodding", "iMMERSE", "v6.4.0");
         Directory.CreateDirectory(rel);
         using (var zip = ZipFile.Open(Path.Combine(rel, "iMMERSE_LaunchPad.zip"), ZipArchiveMode.Create))
             using (var w = new StreamWriter(zip.CreateEntry("Shaders/MartysMods_LAUNCHPAD.fx").Open())) w.Write("// LaunchPad");

@@ -2,12 +2,13 @@
 """Stand-in for GitHub's releases API (api.github.com) and for the update document at
 SettingsService.UpdateCheckUrl, built from a folder of release files.
 
-RELEASES/<tag>/ holds one release: every file is an asset, except notes.md (the release body)
-and a file named prerelease (marks it a prerelease). Served:
-  GET /version.json                          {"version": newest tag, "github": repository URL}
-  GET /repos/OWNER/REPO/releases[?per_page=N] the releases, newest first
-  GET /repos/OWNER/REPO/releases/latest      the newest release that is not a prerelease
-  GET /download/<tag>/<asset>                the asset, with Range requests (206, 416)
+RELEASES/OWNER/REPO/<tag>/ holds one release of that repository: every file is an asset, except
+notes.md (the release body) and a file named prerelease (marks it a prerelease). Served:
+  GET /version.json                          {"version": newest tag of the program's repository,
+                                              "github": that repository's URL}
+  GET /repos/OWNER/REPO/releases[?per_page=N] the repository's releases, newest first
+  GET /repos/OWNER/REPO/releases/latest      its newest release that is not a prerelease
+  GET /download/OWNER/REPO/<tag>/<asset>     the asset, with Range requests (206, 416)
 Usage: server.py RELEASES --http PORT [--https PORT --cert FILE --key FILE]
 """
 import argparse, json, os, re, ssl, threading
@@ -15,6 +16,7 @@ from http.server import ThreadingHTTPServer, BaseHTTPRequestHandler
 from urllib.parse import urlsplit, unquote
 
 SKIP = {"notes.md", "prerelease"}
+PROGRAM_REPO = "ALNOREX/DLSS-FrameGen-Enabler-and-DLSS5"
 
 
 def version_key(tag):
@@ -24,15 +26,16 @@ def version_key(tag):
 class Handler(BaseHTTPRequestHandler):
     root = "."
 
-    def releases(self, base):
+    def releases(self, base, repo):
         out = []
-        for tag in sorted(os.listdir(self.root), key=version_key, reverse=True):
-            d = os.path.join(self.root, tag)
+        root = os.path.join(self.root, repo)
+        for tag in sorted(os.listdir(root) if os.path.isdir(root) else [], key=version_key, reverse=True):
+            d = os.path.join(root, tag)
             if not os.path.isdir(d):
                 continue
             notes = os.path.join(d, "notes.md")
             assets = [{"name": n, "size": os.path.getsize(os.path.join(d, n)),
-                       "browser_download_url": f"{base}/download/{tag}/{n}"}
+                       "browser_download_url": f"{base}/download/{repo}/{tag}/{n}"}
                       for n in sorted(os.listdir(d)) if n not in SKIP and os.path.isfile(os.path.join(d, n))]
             out.append({"tag_name": tag, "name": tag, "prerelease": os.path.exists(os.path.join(d, "prerelease")),
                         "body": open(notes, encoding="utf-8").read() if os.path.exists(notes) else "",
@@ -51,17 +54,17 @@ class Handler(BaseHTTPRequestHandler):
         path = unquote(urlsplit(self.path).path)
         scheme = "https" if isinstance(self.connection, ssl.SSLSocket) else "http"
         base = f"{scheme}://{self.headers.get('Host', '127.0.0.1')}"
-        m = re.fullmatch(r"/repos/([^/]+)/([^/]+)/releases(/latest)?/?", path)
+        m = re.fullmatch(r"/repos/([^/]+/[^/]+)/releases(/latest)?/?", path)
         if path == "/version.json":
-            rel = self.releases(base)
+            rel = self.releases(base, PROGRAM_REPO)
             return self.send_json({"version": rel[0]["tag_name"] if rel else "0.0.0",
-                                   "github": "https://github.com/ALNOREX/DLSS-FrameGen-Enabler-and-DLSS5"})
-        if m and m.group(3):
-            stable = [r for r in self.releases(base) if not r["prerelease"]]
+                                   "github": "https://github.com/" + PROGRAM_REPO})
+        if m and m.group(2):
+            stable = [r for r in self.releases(base, m.group(1)) if not r["prerelease"]]
             return self.send_json(stable[0]) if stable else self.send_json({"message": "Not Found"}, 404)
         if m:
-            return self.send_json(self.releases(base))
-        m = re.fullmatch(r"/download/([^/]+)/([^/]+)", path)
+            return self.send_json(self.releases(base, m.group(1)))
+        m = re.fullmatch(r"/download/([^/]+/[^/]+/[^/]+)/([^/]+)", path)
         file = os.path.join(self.root, m.group(1), m.group(2)) if m else ""
         if not m or m.group(2) in SKIP or not os.path.isfile(file):
             return self.send_json({"message": "Not Found"}, 404)
