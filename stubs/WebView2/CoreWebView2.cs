@@ -9,9 +9,9 @@ using System.Text.Json;
 
 namespace Microsoft.Web.WebView2.Core
 {
-    public enum CoreWebView2HostResourceAccessKind { Deny, Allow, DenyCors }
+    public enum CoreWebView2HostResourceAccessKind { Allow }
 
-    public enum CoreWebView2CapturePreviewImageFormat { Png, Jpeg }
+    public enum CoreWebView2CapturePreviewImageFormat { Png }
 
     public class CoreWebView2Settings
     {
@@ -39,15 +39,14 @@ namespace Microsoft.Web.WebView2.Core
         internal string BrowserPath { get; private set; } = "";
         internal string UserDataFolder { get; private set; } = "";
 
-        public static Task<CoreWebView2Environment> CreateAsync(string? browserExecutableFolder = null, string? userDataFolder = null, object? options = null)
+        /// <summary>chromium from PATH, keeping its data in userDataFolder.</summary>
+        public static Task<CoreWebView2Environment> CreateAsync(string? browserExecutableFolder, string userDataFolder)
         {
             string[] names = ["chromium", "chromium-browser", "google-chrome"];
-            var dirs = browserExecutableFolder != null ? new[] { browserExecutableFolder } : (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator);
-            string browser = dirs.SelectMany(d => names.Select(n => Path.Combine(d, n))).FirstOrDefault(File.Exists)
+            string browser = (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator).SelectMany(d => names.Select(n => Path.Combine(d, n))).FirstOrDefault(File.Exists)
                 ?? throw new FileNotFoundException("chromium was not found (install Debian's chromium package)");
-            string data = userDataFolder ?? Path.Combine(Path.GetTempPath(), "WebView2-" + Process.GetCurrentProcess().Id);
-            Directory.CreateDirectory(data);
-            return Task.FromResult(new CoreWebView2Environment { BrowserPath = browser, UserDataFolder = data });
+            Directory.CreateDirectory(userDataFolder);
+            return Task.FromResult(new CoreWebView2Environment { BrowserPath = browser, UserDataFolder = userDataFolder });
         }
     }
 
@@ -149,7 +148,7 @@ namespace Microsoft.Web.WebView2.Core
 
         public async Task CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat imageFormat, Stream imageStream)
         {
-            var result = await SendAsync("Page.captureScreenshot", new { format = imageFormat == CoreWebView2CapturePreviewImageFormat.Png ? "png" : "jpeg" });
+            var result = await SendAsync("Page.captureScreenshot", new { format = "png" });
             byte[] data = Convert.FromBase64String(result.GetProperty("data").GetString()!);
             await imageStream.WriteAsync(data, 0, data.Length);
         }

@@ -25,10 +25,9 @@ namespace Microsoft.Web.WebView2.WinForms
             set { if (value.A == 255) BackColor = value; }
         }
 
-        public async Task EnsureCoreWebView2Async(CoreWebView2Environment? environment = null)
+        public async Task EnsureCoreWebView2Async(CoreWebView2Environment environment)
         {
             if (CoreWebView2 != null) return;
-            environment ??= await CoreWebView2Environment.CreateAsync();
             var core = await CoreWebView2.StartAsync(environment, Math.Max(1, Width), Math.Max(1, Height));
             core.FrameReceived += OnFrame;
             CoreWebView2 = core;

@@ -187,7 +187,6 @@ static int DeleteProfileSetting(void *s, void *h, uint32_t id) {
 void *nvapi_QueryInterface(uint32_t id) {
     switch (id) {
     case 0x0150E828: return (void *)Initialize;
-    case 0xD22BDD7E: return (void *)Initialize; /* Unload */
     case 0x2926AAAD: return (void *)GetDriverAndBranchVersion;
     case 0x0694D52E: return (void *)CreateSession;
     case 0xDAD9CFF8: return (void *)SessionCall; /* DestroySession */

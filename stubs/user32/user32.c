@@ -70,15 +70,14 @@ static int title(intptr_t hwnd, uint16_t *buf, int max) {
         unsigned c = s[i++];
         if (c >= 0xE0 && i + 1 < n) { c = ((c & 0x0F) << 12) | ((s[i] & 0x3F) << 6) | (s[i + 1] & 0x3F); i += 2; }
         else if (c >= 0xC0 && i < n) { c = ((c & 0x1F) << 6) | (s[i] & 0x3F); i += 1; }
-        if (buf && len < max - 1) buf[len] = (uint16_t)c;
+        if (len < max - 1) buf[len] = (uint16_t)c;
         len++;
     }
-    if (buf && max > 0) buf[len < max - 1 ? len : max - 1] = 0;
+    buf[len < max - 1 ? len : max - 1] = 0;
     if (s) XFree(s);
-    return buf && len > max - 1 ? max - 1 : len;
+    return len > max - 1 ? max - 1 : len;
 }
 int GetWindowTextW(intptr_t hwnd, uint16_t *buf, int max) { return max > 0 ? title(hwnd, buf, max) : 0; }
-int GetWindowTextLengthW(intptr_t hwnd) { return title(hwnd, NULL, 0); }
 
 uint32_t GetWindowThreadProcessId(intptr_t hwnd, uint32_t *pid) {
     unsigned long n; unsigned char *p = property(hwnd, "_NET_WM_PID", XA_CARDINAL, &n);
@@ -93,12 +92,6 @@ int GetWindowRect(intptr_t hwnd, RECT *r) {
     if (!attributes(hwnd, &a)) return 0;
     XTranslateCoordinates(display(), (Window)hwnd, a.root, 0, 0, &x, &y, &child);
     r->left = x; r->top = y; r->right = x + a.width; r->bottom = y + a.height;
-    return 1;
-}
-int GetClientRect(intptr_t hwnd, RECT *r) {
-    XWindowAttributes a;
-    if (!attributes(hwnd, &a)) return 0;
-    r->left = r->top = 0; r->right = a.width; r->bottom = a.height;
     return 1;
 }
 
