@@ -18,7 +18,8 @@ class Handler(socketserver.StreamRequestHandler):
             pass
 
     def readline(self):
-        return self.rfile.readline().decode("utf-8", "replace").rstrip("\r\n")
+        raw = self.rfile.readline()
+        return raw.decode("utf-8", "replace").rstrip("\r\n") if raw else None
 
     def tls(self):
         self.request = self.server.context.wrap_socket(self.request, server_side=True)
@@ -31,7 +32,7 @@ class Handler(socketserver.StreamRequestHandler):
         self.send("220 smtp.qq.com ESMTP stand-in")
         while True:
             line = self.readline()
-            if not line and self.rfile.closed:
+            if line is None:
                 return
             verb = line.split(" ", 1)[0].upper()
             arg = line[len(verb):].strip()
@@ -85,11 +86,6 @@ class Handler(socketserver.StreamRequestHandler):
                     lines.append(raw[1:] if raw.startswith(b"..") else raw)
                 self.store(b"".join(lines))
                 self.send("250 OK: queued")
-            elif verb == "RSET":
-                sender, rcpts = "", []
-                self.send("250 OK")
-            elif verb == "NOOP":
-                self.send("250 OK")
             elif verb == "QUIT":
                 self.send("221 Bye")
                 return
