@@ -11,6 +11,7 @@ mkdir -p "$state" "$maildir"
 ca=$("$here/../ca.sh" smtp.qq.com)
 "$here/stop.sh"
 python3 "$here/server.py" "$maildir" --port 587 --cert "$ca/smtp.qq.com.crt" --key "$ca/smtp.qq.com.key" >"$state/smtp.log" 2>&1 &
+echo $! > "$state/smtp.pid"
 for _ in $(seq 50); do (exec 3<>/dev/tcp/127.0.0.1/587) 2>/dev/null && break; sleep 0.1; done
 kill -0 $! 2>/dev/null || { cat "$state/smtp.log" >&2; exit 1; }
 echo "smtp stand-in: smtp.qq.com:587, mail stored in $maildir"
