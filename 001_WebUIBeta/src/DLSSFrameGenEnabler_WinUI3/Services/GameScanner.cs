@@ -106,8 +106,7 @@ namespace DLSSFrameGenEnabler_WinUI3.Services
 
         /// <summary>
         /// Builds the entry for one exe. The game folder is the one above an engine's
-        /// Binaries\Win64 folder, else the exe's own. With requireFrameGen, a game without DLSS or
-        /// frame generation files is refused.
+        /// Binaries\Win64 folder, else the exe's own.
         /// </summary>
         public static GameInfo? AddGameByExe(string exePath, bool requireFrameGen)
         {
@@ -119,8 +118,7 @@ namespace DLSSFrameGenEnabler_WinUI3.Services
                 gameDir = binaries.Parent.Parent.FullName;
             string name = GameNameDatabase.GetGameName(exePath, Translator.IsEnglish)
                 ?? GameNameDatabase.EnglishFallback("", exePath, gameDir);
-            var game = new GameInfo { Name = name, GamePath = gameDir, ExePath = Path.GetFullPath(exePath), SupportsFrameGen = HasFrameGenTraits(gameDir) };
-            return requireFrameGen && !game.SupportsFrameGen ? null : game;
+            return new GameInfo { Name = name, GamePath = gameDir, ExePath = Path.GetFullPath(exePath), SupportsFrameGen = HasFrameGenTraits(gameDir) };
         }
 
         public static bool CheckFrameGenEnabled(string gamePath, string exeDir) => FilePatcher.IsInstalled(exeDir, FilePatcher.FrameGenRecord, null);

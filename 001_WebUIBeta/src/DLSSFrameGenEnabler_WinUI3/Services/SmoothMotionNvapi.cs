@@ -75,13 +75,10 @@ namespace DLSSFrameGenEnabler_WinUI3.Services
 
         private static void Check(int status, string call)
         {
-            if (status != 0) throw new NvapiException(call + " 失败：" + status, status);
+            if (status != 0) throw new NvapiException(call + " 失败：" + status);
         }
 
-        private sealed class NvapiException(string message, int status) : Exception(message)
-        {
-            public int Status { get; } = status;
-        }
+        private sealed class NvapiException(string message) : Exception(message);
 
         /// <summary>An unmanaged NVAPI struct: zeroed, with its version (size | 1 &lt;&lt; 16) at the start.</summary>
         private sealed class Buffer : IDisposable
