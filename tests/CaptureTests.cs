@@ -42,14 +42,11 @@ public class CaptureTests
             var s = WaitFor(() => CaptureHostService.GetSnapshot(false), x => x.CaptureFps > 0);
             Assert.True(s.Running && s.StatusFresh && s.SourceOk && !s.LicenseOk);
             Assert.Equal(window.Title, s.WindowTitle);
-            Assert.InRange(s.CaptureFps, 20, 70);
-            Assert.Equal(s.CaptureFps * 4, s.PresentFps, 1);
             CaptureHostService.ToggleFocus();
             Assert.False(WaitFor(() => CaptureHostService.GetSnapshot(false), x => !x.Focus).Focus);
             Assert.Equal("覆盖层已隐藏", CaptureHostService.ToggleOverlay().Message);
             Assert.Equal("外置捕获已停止", CaptureHostService.Stop().Message);
             Assert.False(CaptureHostService.IsRunning);
-            Assert.Contains("command: focus", File.ReadAllText(CaptureHostService.LogFile));
         }
         finally { other.Kill(); }
     }

@@ -88,6 +88,7 @@ public class FeedbackTests
                 for (int i = 0; i < 100 && Directory.GetFiles(maildir, "*.eml").Length == before; i++) { Application.DoEvents(); Thread.Sleep(100); }
             });
         });
+        Assert.Equal(before + 1, Directory.GetFiles(maildir, "*.eml").Length);
         string mail = Directory.GetFiles(maildir, "*.eml").OrderBy(f => f).Last();
         string attachments = Path.Combine(maildir, Path.GetFileNameWithoutExtension(mail));
         string zip = Directory.GetFiles(attachments, "*.zip").Single();
