@@ -131,12 +131,12 @@ namespace DLSSFrameGenEnabler_WinUI3.Services
 
         /// <summary>
         /// True when a record of that kind exists for the folder and every file it placed is still
-        /// there. dx9 narrows a DLSS5 record to the DX9 build (true) or the others (false).
+        /// there. dx9Only narrows a DLSS5 record to the DX9 build.
         /// </summary>
-        internal static bool IsInstalled(string exeDir, string kind, bool? dx9)
+        internal static bool IsInstalled(string exeDir, string kind, bool dx9Only)
         {
             return FindRecords(kind).Any(r => SamePath(r.ExeDir, exeDir)
-                && (dx9 == null || (r.Api == "dx9") == dx9)
+                && (!dx9Only || r.Api == "dx9")
                 && r.Added.Concat(r.Replaced).All(File.Exists));
         }
 

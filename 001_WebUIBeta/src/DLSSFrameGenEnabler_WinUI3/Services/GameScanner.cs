@@ -121,9 +121,9 @@ namespace DLSSFrameGenEnabler_WinUI3.Services
             return new GameInfo { Name = name, GamePath = gameDir, ExePath = Path.GetFullPath(exePath), SupportsFrameGen = HasFrameGenTraits(gameDir) };
         }
 
-        public static bool CheckFrameGenEnabled(string gamePath, string exeDir) => FilePatcher.IsInstalled(exeDir, FilePatcher.FrameGenRecord, null);
+        public static bool CheckFrameGenEnabled(string gamePath, string exeDir) => FilePatcher.IsInstalled(exeDir, FilePatcher.FrameGenRecord, false);
 
-        public static bool CheckDLSS5Enabled(string gamePath, string exeDir) => FilePatcher.IsInstalled(exeDir, FilePatcher.Dlss5Record, null);
+        public static bool CheckDLSS5Enabled(string gamePath, string exeDir) => FilePatcher.IsInstalled(exeDir, FilePatcher.Dlss5Record, false);
 
         public static bool CheckDX9DLSS5Enabled(string gamePath, string exeDir) => FilePatcher.IsInstalled(exeDir, FilePatcher.Dlss5Record, true);
 
