@@ -6,13 +6,6 @@ namespace Tests;
 
 public class CaptureTests
 {
-    private static T WaitFor<T>(Func<T> read, Func<T, bool> done)
-    {
-        T value = read();
-        for (int i = 0; i < 100 && !done(value); i++) { Thread.Sleep(100); value = read(); }
-        return value;
-    }
-
     [Fact]
     public void Settings_keep_the_keys_a_partial_message_leaves_out()
     {
@@ -33,17 +26,17 @@ public class CaptureTests
         using var other = Process.Start(new ProcessStartInfo("mono", "\"" + feedback + "\"") { UseShellExecute = false })!;
         try
         {
-            var window = WaitFor(() => CaptureHostService.GetSnapshot(true).Windows.FirstOrDefault(w => w.Pid == other.Id), w => w != null);
+            var window = TestUtil.WaitFor(() => CaptureHostService.GetSnapshot(true).Windows.FirstOrDefault(w => w.Pid == other.Id), w => w != null);
             Assert.NotNull(window);
             Assert.True(window!.Width > 0 && window.Height > 0);
             Assert.False(CaptureHostService.ToggleOverlay().Ok);
             var started = CaptureHostService.Start(new IntPtr(long.Parse(window.Hwnd)), new CaptureHostService.CaptureConfig { FrameGenMode = 2, MfgCount = 3 });
             Assert.True(started.Ok, started.Message);
-            var s = WaitFor(() => CaptureHostService.GetSnapshot(false), x => x.CaptureFps > 0);
+            var s = TestUtil.WaitFor(() => CaptureHostService.GetSnapshot(false), x => x.CaptureFps > 0);
             Assert.True(s.Running && s.StatusFresh && s.SourceOk && !s.LicenseOk);
             Assert.Equal(window.Title, s.WindowTitle);
             CaptureHostService.ToggleFocus();
-            Assert.False(WaitFor(() => CaptureHostService.GetSnapshot(false), x => !x.Focus).Focus);
+            Assert.False(TestUtil.WaitFor(() => CaptureHostService.GetSnapshot(false), x => !x.Focus).Focus);
             Assert.Equal("覆盖层已隐藏", CaptureHostService.ToggleOverlay().Message);
             Assert.Equal("外置捕获已停止", CaptureHostService.Stop().Message);
             Assert.False(CaptureHostService.IsRunning);

@@ -20,8 +20,8 @@ public class LauncherAndShellTests
         Process.Start("chmod", "+x \"" + app + "\"")!.WaitForExit();
         using (var launcher = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(root, "DFGE.exe") + "\"") { UseShellExecute = false })!)
             Assert.True(launcher.WaitForExit(30000));
-        for (int i = 0; i < 100 && !File.Exists(app + ".ran"); i++) Thread.Sleep(50);
-        Assert.Equal(inner, File.ReadAllText(app + ".ran").Trim());
+        string ran = TestUtil.WaitFor(() => File.Exists(app + ".ran") ? File.ReadAllText(app + ".ran") : "", r => r.Length > 0);
+        Assert.Equal(inner, ran.Trim());
     }
 
     [Fact]
@@ -34,7 +34,7 @@ public class LauncherAndShellTests
             installRoot = TestUtil.Field<string>(f, "_installRoot");
             TestUtil.Call(f, "OnWebMessage", null, new CoreWebView2WebMessageReceivedEventArgs("{\"type\":\"openPath\",\"target\":\"install\"}"));
         });
-        for (int i = 0; i < 100 && !(File.Exists(log) && File.ReadAllText(log).Contains("explorer.exe " + installRoot)); i++) Thread.Sleep(50);
-        Assert.Contains("explorer.exe " + installRoot + "\n", File.ReadAllText(log));
+        string line = "explorer.exe " + installRoot + "\n";
+        Assert.Contains(line, TestUtil.WaitFor(() => File.Exists(log) ? File.ReadAllText(log) : "", t => t.Contains(line)));
     }
 }

@@ -32,6 +32,14 @@ internal static class TestUtil
     /// <summary>Hands a page message to an async MainForm handler and waits for it.</summary>
     public static void Post(object form, string method, object message) => ((Task)Call(form, method, Json(message))!).GetAwaiter().GetResult();
 
+    /// <summary>Reads again every 100 ms, for up to 10 s, until done says the value is there.</summary>
+    public static T WaitFor<T>(Func<T> read, Func<T, bool> done)
+    {
+        T value = read();
+        for (int i = 0; i < 100 && !done(value); i++) { Thread.Sleep(100); value = read(); }
+        return value;
+    }
+
     public static string DataDir => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "DLSSFrameGenEnabler");
 
     public static string NewDir(string name)
