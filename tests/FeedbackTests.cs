@@ -1,3 +1,4 @@
+using System.Configuration;
 using System.IO.Compression;
 using Xunit;
 
@@ -77,9 +78,15 @@ public class FeedbackTests
         string maildir = Environment.GetEnvironmentVariable("DFGE_SMTP_MAILDIR") ?? "";
         Assert.True(Directory.Exists(maildir), "the mail server stand-in is not running (test.sh starts it)");
         int before = Directory.GetFiles(maildir, "*.eml").Length;
+        // The account's password comes from Feedback.exe.config, not from the program itself.
+        string exe = typeof(Feedback.MainForm).Assembly.Location;
+        string password = ConfigurationManager.OpenExeConfiguration(exe).AppSettings.Settings["fromPassword"].Value;
+        var latin1 = System.Text.Encoding.GetEncoding("ISO-8859-1");
+        Assert.DoesNotContain(latin1.GetString(System.Text.Encoding.Unicode.GetBytes(password)), latin1.GetString(File.ReadAllBytes(exe)));
         TestUtil.Ui(() =>
         {
             using var form = new Feedback.MainForm();
+            Assert.Equal(password, TestUtil.Field<Feedback.EmailConfig>(form, "emailConfig").fromPassword);
             SetText(form, "descTextBox", "发送测试");
             var button = form.Controls.Find("emailButton", true).FirstOrDefault() ?? new Button();
             Dismissing(() =>

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Drawing;
 using System.IO;
 using System.IO.Compression;
@@ -417,7 +418,7 @@ namespace Feedback
                 smtpServer = "smtp.qq.com",
                 smtpPort = 587,
                 fromEmail = "feedback@support.example",
-                fromPassword = "YOUR_SMTP_PASSWORD",
+                fromPassword = ConfigurationManager.AppSettings["fromPassword"],
                 toEmail = "feedback@support.example",
                 enableSsl = true
             };
