@@ -506,6 +506,7 @@ public partial class MainForm
         }
         else
         {
+            job.Completed = true;
             PostLaunchPadDownloadState(job, "failed", error: result.Error);
             PostJson(new { type = "hsfError", error = result.Error, exe = game.ExePath });
             PostStatus(Lang("LaunchPad 安装失败：" + result.Error, "LaunchPad install failed: " + result.Error));
