@@ -655,9 +655,10 @@ public partial class MainForm : Form
 
         _busy = true;
         PostStatus("正在刷新补丁状态…");
+        var snapshot = _games.ToList();
         await Task.Run(() =>
         {
-            foreach (var game in _games)
+            foreach (var game in snapshot)
             {
                 try
                 {
