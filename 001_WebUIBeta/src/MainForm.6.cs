@@ -315,10 +315,11 @@ public partial class MainForm : Form
             // The probe and the profile reads run off the calling thread.
             var probe = await Task.Run(() => SmoothMotionNvapi.Probe());
             var states = new List<SmoothMotionNvapi.GameState>();
+            var snapshot = _games.ToList();
             if (probe.Available)
             {
                 var refs = new List<SmoothMotionNvapi.GameRef>();
-                foreach (var game in _games)
+                foreach (var game in snapshot)
                 {
                     refs.Add(new SmoothMotionNvapi.GameRef(game.ExePath, game.Name));
                 }
@@ -329,9 +330,9 @@ public partial class MainForm : Form
 
             var games = new List<object>();
             int installedCount = 0;
-            for (int i = 0; i < _games.Count; i++)
+            for (int i = 0; i < snapshot.Count; i++)
             {
-                var game = _games[i];
+                var game = snapshot[i];
                 // States are matched to games by position, so ReadGames must return them in the
                 // order of refs. Games without a state show mask 7 and the probe error.
                 var state = i < states.Count ? states[i] : null;
