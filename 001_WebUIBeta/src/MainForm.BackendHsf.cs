@@ -692,7 +692,7 @@ public partial class MainForm
     /// </summary>
     private static string GameDisplayName(GameInfo game)
     {
-        if (!DLSSFrameGenEnabler_WinUI3.Services.Translator.IsEnglish) return game.Name;
+        if (!Translator.IsEnglish) return game.Name;
         var dbName = GameNameDatabase.GetGameName(game.ExePath, true);
         if (!string.IsNullOrWhiteSpace(dbName)) return dbName!;
         var dir = Path.GetDirectoryName(game.ExePath) ?? "";

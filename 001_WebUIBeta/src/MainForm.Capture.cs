@@ -52,11 +52,11 @@ namespace WebUI.Beta
             PostJson(new
             {
                 type = "appinfo",
-                version = System.Windows.Forms.Application.ProductVersion,
+                version = Application.ProductVersion,
                 beta = DLSSFrameGenEnabler_WinUI3.App.IsBeta,
                 gamesPath = BetaGamesPath,
-                dataDir = System.IO.Path.GetDirectoryName(BetaGamesPath) ?? "",
-                logPath = System.IO.Path.Combine(System.AppContext.BaseDirectory, "error.log"),
+                dataDir = Path.GetDirectoryName(BetaGamesPath) ?? "",
+                logPath = Path.Combine(AppContext.BaseDirectory, "error.log"),
                 installRoot = _installRoot
             });
         }
@@ -144,7 +144,7 @@ namespace WebUI.Beta
             if (_iconCache.TryGetValue(exePath, out cached))
                 return cached;
             string icon = "";
-            try { icon = DLSSFrameGenEnabler_WinUI3.Services.ProcessDetector.GetExeIconDataUrl(exePath); }
+            try { icon = ProcessDetector.GetExeIconDataUrl(exePath); }
             catch { icon = ""; }
             _iconCache[exePath] = icon;
             return icon;
@@ -530,7 +530,7 @@ namespace WebUI.Beta
                 // Any target not listed below opens the data folder.
                 if (target == "log")
                 {
-                    path = Path.Combine(System.AppContext.BaseDirectory, "error.log");
+                    path = Path.Combine(AppContext.BaseDirectory, "error.log");
                     if (!File.Exists(path))
                     {
                         PostStatus("日志文件还不存在，先运行一次再来看");
@@ -556,7 +556,7 @@ namespace WebUI.Beta
                 }
                 // The path must exist as a folder or a file. It is quoted so spaces survive the
                 // explorer argument.
-                if (!System.IO.Directory.Exists(path) && !File.Exists(path))
+                if (!Directory.Exists(path) && !File.Exists(path))
                 {
                     PostStatus("路径不存在：" + path);
                     return;
@@ -569,7 +569,7 @@ namespace WebUI.Beta
             }
         }
 
-        private void LaunchGame(DLSSFrameGenEnabler_WinUI3.Models.GameInfo game)
+        private void LaunchGame(GameInfo game)
         {
             try
             {
@@ -595,7 +595,7 @@ namespace WebUI.Beta
             }
         }
 
-        private void OpenGameFolder(DLSSFrameGenEnabler_WinUI3.Models.GameInfo game)
+        private void OpenGameFolder(GameInfo game)
         {
             try
             {
@@ -629,23 +629,23 @@ namespace WebUI.Beta
             }
         }
 
-        // 当前语言：根据 DLSSFrameGenEnabler_WinUI3.Services.Translator.IsEnglish
-        private static string Lang(string zh, string en) => DLSSFrameGenEnabler_WinUI3.Services.Translator.IsEnglish ? en : zh;
+        // 当前语言：根据 Translator.IsEnglish
+        private static string Lang(string zh, string en) => Translator.IsEnglish ? en : zh;
 
         // 备份目录位置（与 error.log 同级）
-        private static string BackupDir => System.IO.Path.Combine(System.AppContext.BaseDirectory, "backup");
+        private static string BackupDir => Path.Combine(AppContext.BaseDirectory, "backup");
 
         // 扫描备份目录，返回 { sizeMB, gameNames[] }
         private object BackupInfo()
         {
             long sizeBytes = 0;
-            var names = new System.Collections.Generic.List<string>();
+            var names = new List<string>();
             try
             {
-                var dir = new System.IO.DirectoryInfo(BackupDir);
+                var dir = new DirectoryInfo(BackupDir);
                 if (dir.Exists)
                 {
-                    foreach (var f in dir.GetFiles("*", System.IO.SearchOption.AllDirectories))
+                    foreach (var f in dir.GetFiles("*", SearchOption.AllDirectories))
                         sizeBytes += f.Length;
                     foreach (var sub in dir.GetDirectories())
                         names.Add(sub.Name);
@@ -664,17 +664,17 @@ namespace WebUI.Beta
             try
             {
                 string path = _settings.CustomWallpaperPath;
-                if (string.IsNullOrWhiteSpace(path) || !System.IO.File.Exists(path))
+                if (string.IsNullOrWhiteSpace(path) || !File.Exists(path))
                     return "";
-                var fi = new System.IO.FileInfo(path);
+                var fi = new FileInfo(path);
                 // The cap is 8,388,608 bytes; anything larger yields "", meaning no wallpaper.
                 // Base64 adds a third, so the longest data URL is about 11.2 MB.
                 if (fi.Length > 8 * 1024 * 1024)
                     return "";
-                string ext = System.IO.Path.GetExtension(path).ToLowerInvariant();
+                string ext = Path.GetExtension(path).ToLowerInvariant();
                 // Any other extension, such as .jpg or .gif, is labelled image/jpeg.
                 string mime = ext == ".png" ? "image/png" : ext == ".webp" ? "image/webp" : ext == ".bmp" ? "image/bmp" : "image/jpeg";
-                byte[] bytes = System.IO.File.ReadAllBytes(path);
+                byte[] bytes = File.ReadAllBytes(path);
                 return "data:" + mime + ";base64," + Convert.ToBase64String(bytes);
             }
             catch { return ""; }
@@ -682,10 +682,10 @@ namespace WebUI.Beta
 
         private void PostSettings()
         {
-            DLSSFrameGenEnabler_WinUI3.Services.GpuInfo[] gpus;
-            try { gpus = DLSSFrameGenEnabler_WinUI3.Services.GpuDetector.GetAllGpus(); }
-            catch { gpus = Array.Empty<DLSSFrameGenEnabler_WinUI3.Services.GpuInfo>(); }
-            var list = new System.Collections.Generic.List<object>();
+            GpuInfo[] gpus;
+            try { gpus = GpuDetector.GetAllGpus(); }
+            catch { gpus = Array.Empty<GpuInfo>(); }
+            var list = new List<object>();
             foreach (var g in gpus)
                 list.Add(new { name = g.Name, series = g.Series, isIntegrated = g.IsIntegrated });
             var backup = BackupInfo();
@@ -697,7 +697,7 @@ namespace WebUI.Beta
                 backdrop = _settings.BackdropType,
                 lang = _settings.Language,
                 font = _settings.FontSize,
-                isEn = DLSSFrameGenEnabler_WinUI3.Services.Translator.IsEnglish,
+                isEn = Translator.IsEnglish,
                 showStartup = _settings.ShowStartupDialog,
                 rememberGames = _settings.RememberGames,
                 autoUpdate = _settings.AutoCheckUpdate,
@@ -738,7 +738,7 @@ namespace WebUI.Beta
         private async Task ShowStartupNoticeAsync()
         {
             await Task.Delay(700);
-            var opts = new System.Collections.Generic.List<DialogOption>
+            var opts = new List<DialogOption>
             {
                 new DialogOption { Value = "ok", Label = Lang("了解并不再弹出", "Understood, don't show again"), Desc = "" }
             };
@@ -778,7 +778,7 @@ namespace WebUI.Beta
                 if (showStartupDialogs)
                 {
                     await ShowStartupDialogsAsync();
-                    await System.Threading.Tasks.Task.Delay(200);
+                    await Task.Delay(200);
                 }
                 if (_settings.AutoCheckUpdate)
                 {
@@ -786,7 +786,7 @@ namespace WebUI.Beta
                     await CheckUpdateAsync(false);
                 }
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 WriteLog("RunStartupSequenceAsync FAILED: " + ex.Message);
             }
@@ -794,7 +794,7 @@ namespace WebUI.Beta
         // 测试版反馈指引（每次启动弹出；用户选“不再显示此提示后”才不弹。普通版不弹）
         private async Task ShowBetaFeedbackAsync()
         {
-            var opts = new System.Collections.Generic.List<DialogOption>
+            var opts = new List<DialogOption>
             {
                 new DialogOption { Value = "ok", Label = Lang("我知道了", "I Understand"), Desc = Lang("下次启动仍会显示", "Will appear again next launch") },
                 new DialogOption { Value = "off", Label = Lang("不再显示此提示", "Don't show this again"), Desc = Lang("以后启动不再弹出", "Stop showing this at startup") }

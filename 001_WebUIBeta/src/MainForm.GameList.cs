@@ -1,4 +1,5 @@
 using System.Text;
+using System.Text.RegularExpressions;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 using DLSSFrameGenEnabler_WinUI3.Models;
@@ -91,8 +92,8 @@ public partial class MainForm : WinForms.Form
         if (text.StartsWith("路径不存在：")) return "Path not found: " + text[6..];
         // "扫描完成：新增 3 个，列表共 12 个游戏" becomes "Scan complete: 3 new, 12 games in total." Any other
         // wording falls back to the bare sentence.
-        if (text.StartsWith("扫描完成：")) { var m = System.Text.RegularExpressions.Regex.Match(text, "扫描完成：新增 (\\d+) 个，列表共 (\\d+) 个游戏"); return m.Success ? "Scan complete: " + m.Groups[1].Value + " new, " + m.Groups[2].Value + " games in total." : "Scan complete."; }
-        if (text.StartsWith("状态已刷新")) { var m = System.Text.RegularExpressions.Regex.Match(text, "状态已刷新（共 (\\d+) 个游戏）"); return m.Success ? "Status refreshed (" + m.Groups[1].Value + " games)." : "Status refreshed."; }
+        if (text.StartsWith("扫描完成：")) { var m = Regex.Match(text, "扫描完成：新增 (\\d+) 个，列表共 (\\d+) 个游戏"); return m.Success ? "Scan complete: " + m.Groups[1].Value + " new, " + m.Groups[2].Value + " games in total." : "Scan complete."; }
+        if (text.StartsWith("状态已刷新")) { var m = Regex.Match(text, "状态已刷新（共 (\\d+) 个游戏）"); return m.Success ? "Status refreshed (" + m.Groups[1].Value + " games)." : "Status refreshed."; }
         // Whatever sits between the prefix and 安装成功 is dropped, so every GITC install success
         // reads the same.
         if (text.StartsWith("GITC DLSS5 ") && text.Contains("安装成功")) return "GITC DLSS5 installed. Press Home in game and enable NR manually (off by default).";

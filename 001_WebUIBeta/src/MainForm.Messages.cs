@@ -169,7 +169,7 @@ public partial class MainForm : Form
     {
         // Messages are dropped while CoreWebView2 is still null, before WebView2 initialization.
         // Send failures are swallowed.
-        try { _web.CoreWebView2?.PostWebMessageAsJson(System.Text.Json.JsonSerializer.Serialize(payload)); }
+        try { _web.CoreWebView2?.PostWebMessageAsJson(JsonSerializer.Serialize(payload)); }
         catch { }
     }
 

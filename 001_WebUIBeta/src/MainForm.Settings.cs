@@ -10,6 +10,7 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 
@@ -48,16 +49,16 @@ public partial class MainForm : Form
         }
 
         var s = body!;
-        s = System.Text.RegularExpressions.Regex.Replace(s, "<img[^>]*>", "", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+        s = Regex.Replace(s, "<img[^>]*>", "", RegexOptions.IgnoreCase);
         // Image markdown must go before link markdown. "![alt](url)" contains "[alt](url)", so the
         // link step alone would leave "!alt" behind.
-        s = System.Text.RegularExpressions.Regex.Replace(s, @"!\[[^\]]*\]\([^)]*\)", "");
-        s = System.Text.RegularExpressions.Regex.Replace(s, @"\[([^\]]+)\]\([^)]*\)", "$1");
-        s = System.Text.RegularExpressions.Regex.Replace(s, "<[^>]+>", "");
+        s = Regex.Replace(s, @"!\[[^\]]*\]\([^)]*\)", "");
+        s = Regex.Replace(s, @"\[([^\]]+)\]\([^)]*\)", "$1");
+        s = Regex.Replace(s, "<[^>]+>", "");
         // Line endings are normalised first so the blank-line collapse below also catches "\r\n"
         // runs.
         s = s.Replace("\r\n", "\n").Replace('\r', '\n');
-        s = System.Text.RegularExpressions.Regex.Replace(s, @"\n{3,}", "\n\n");
+        s = Regex.Replace(s, @"\n{3,}", "\n\n");
         s = s.Trim();
         // Capped at 12000 characters with an ellipsis line appended, so very long release bodies
         // stay bounded.
@@ -215,13 +216,13 @@ public partial class MainForm : Form
                 return;
             }
 
-            string folder = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "DLSSFrameGenEnabler");
-            System.IO.Directory.CreateDirectory(folder);
+            string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "DLSSFrameGenEnabler");
+            Directory.CreateDirectory(folder);
             // The copy is stored in app data under a fixed "wallpaper" name with the lowercased
             // extension, and overwrites an earlier copy with that extension. The wallpaper keeps
             // working if the source file is later moved.
-            string saved = System.IO.Path.Combine(folder, "wallpaper" + System.IO.Path.GetExtension(dlg.FileName).ToLowerInvariant());
-            System.IO.File.Copy(dlg.FileName, saved, true);
+            string saved = Path.Combine(folder, "wallpaper" + Path.GetExtension(dlg.FileName).ToLowerInvariant());
+            File.Copy(dlg.FileName, saved, true);
             _settings.CustomWallpaperPath = saved;
             // The custom path is set together with backdrop type 4. ResetWallpaper pairs the
             // cleared path with 0.
@@ -278,7 +279,7 @@ public partial class MainForm : Form
     {
         try
         {
-            System.IO.Directory.CreateDirectory(BackupDir);
+            Directory.CreateDirectory(BackupDir);
             Process.Start(new ProcessStartInfo("explorer.exe", "\"" + BackupDir + "\"") { UseShellExecute = true });
             PostSettings();
         }
@@ -296,7 +297,7 @@ public partial class MainForm : Form
     /// </summary>
     private void DeleteBackups(JsonElement root)
     {
-        string baseDir = System.IO.Path.GetFullPath(BackupDir);
+        string baseDir = Path.GetFullPath(BackupDir);
         int deleted = 0;
         try
         {
@@ -310,16 +311,16 @@ public partial class MainForm : Form
                         continue;
                     }
 
-                    string full = System.IO.Path.GetFullPath(System.IO.Path.Combine(baseDir, name));
+                    string full = Path.GetFullPath(Path.Combine(baseDir, name));
                     // 只允许删除备份根目录下的子目录，防路径穿越
-                    if (!full.StartsWith(baseDir + System.IO.Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+                    if (!full.StartsWith(baseDir + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                     {
                         continue;
                     }
 
-                    if (System.IO.Directory.Exists(full))
+                    if (Directory.Exists(full))
                     {
-                        System.IO.Directory.Delete(full, true);
+                        Directory.Delete(full, true);
                         deleted++;
                     }
                 }
@@ -351,9 +352,9 @@ public partial class MainForm : Form
 
     private async Task OpenSm86ConfigAsync(GameInfo game)
     {
-        string gameDir = System.IO.Path.GetDirectoryName(game.ExePath) ?? "";
+        string gameDir = Path.GetDirectoryName(game.ExePath) ?? "";
         string iniPath = SM86IniConfig.GetPath(gameDir);
-        if (!System.IO.File.Exists(iniPath))
+        if (!File.Exists(iniPath))
         {
             await ShowChoiceAsync(Lang("找不到配置文件", "Configuration file not found"), Lang("游戏目录里没有 dlssg_sm86.ini，请先重新安装 SM86 方案。", "dlssg_sm86.ini is missing from the game folder. Reinstall the SM86 scheme first."), new List<(string, string, string)> { ("ok", Lang("知道了", "Got it"), "") });
             return;
@@ -395,9 +396,9 @@ public partial class MainForm : Form
             return;
         }
 
-        string gameDir = System.IO.Path.GetDirectoryName(game.ExePath) ?? "";
+        string gameDir = Path.GetDirectoryName(game.ExePath) ?? "";
         string iniPath = SM86IniConfig.GetPath(gameDir);
-        if (!System.IO.File.Exists(iniPath))
+        if (!File.Exists(iniPath))
         {
             PostStatus("找不到 dlssg_sm86.ini，请先重新安装 SM86 方案");
             return;
@@ -427,7 +428,7 @@ public partial class MainForm : Form
 
             // The .bak is overwritten on every save, so it holds only the state before the latest
             // save.
-            System.IO.File.Copy(iniPath, iniPath + ".bak", true);
+            File.Copy(iniPath, iniPath + ".bak", true);
             SM86IniConfig.Apply(iniPath, values);
             PostStatus("SM86 配置已保存，请完全退出游戏后重新启动");
         }
@@ -452,9 +453,9 @@ public partial class MainForm : Form
             return;
         }
 
-        string gameDir = System.IO.Path.GetDirectoryName(game.ExePath) ?? "";
+        string gameDir = Path.GetDirectoryName(game.ExePath) ?? "";
         string iniPath = SM86IniConfig.GetPath(gameDir);
-        string freshDir = System.IO.Path.Combine(AppContext.BaseDirectory, "Patches", "SM86多帧生成");
+        string freshDir = Path.Combine(AppContext.BaseDirectory, "Patches", "SM86多帧生成");
         // The factory ini is taken from the Patches folder next to the application. A false result
         // means that copy was not found.
         bool ok = SM86IniConfig.RestoreDefault(iniPath, freshDir);
@@ -528,7 +529,7 @@ public partial class MainForm : Form
         string iconB64 = ProcessDetector.GetExeIconDataUrl(Application.ExecutablePath);
         WriteLog("demo detect icon base64 len=" + iconB64.Length);
 
-        var options = new List<MainForm.DialogOption>
+        var options = new List<DialogOption>
         {
             new() { Value = "i0", Label = Lang("影之刃零", "Phantom Blade Zero"), Desc = "Phantom Blade Zero  ·  PBZ-Win64-Shipping.exe  ·  4821 MB", Icon = iconB64 },
             new() { Value = "i1", Label = Lang("鸣潮", "Wuthering Waves"), Desc = "Wuthering Waves  ·  Client-Win64-Shipping.exe  ·  3106 MB", Icon = iconB64 },
@@ -589,8 +590,8 @@ public partial class MainForm : Form
                     @"C:\Program Files (x86)\Steam\steamapps\common\PBZ"
                 })
                 {
-                    string exePath = System.IO.Path.Combine(exe, "platform", "steam", "PBZ.exe");
-                    if (System.IO.File.Exists(exePath))
+                    string exePath = Path.Combine(exe, "platform", "steam", "PBZ.exe");
+                    if (File.Exists(exePath))
                     {
                         string keyA = exe.TrimEnd('\\', '/').ToLowerInvariant();
                         string keyB = exePath.TrimEnd('\\', '/').ToLowerInvariant();
@@ -663,7 +664,7 @@ public partial class MainForm : Form
                 try
                 {
                     // Falls back to the game folder when ExePath has no directory part.
-                    string exeDir = System.IO.Path.GetDirectoryName(game.ExePath) ?? game.GamePath;
+                    string exeDir = Path.GetDirectoryName(game.ExePath) ?? game.GamePath;
                     game.FrameGenEnabled = GameScanner.CheckFrameGenEnabled(game.GamePath, exeDir);
                     game.Dlss5Enabled = GameScanner.CheckDLSS5Enabled(game.GamePath, exeDir);
                     game.Dx9Dlss5Enabled = GameScanner.CheckDX9DLSS5Enabled(game.GamePath, exeDir);

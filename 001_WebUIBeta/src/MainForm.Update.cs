@@ -489,7 +489,7 @@ namespace WebUI.Beta
                 {
                     string folder = Path.GetDirectoryName(launchPadJob.GameExe) ?? "";
                     if (folder.Length > 0 && Directory.Exists(folder))
-                        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("explorer.exe", "\"" + folder + "\"") { UseShellExecute = true });
+                        Process.Start(new ProcessStartInfo("explorer.exe", "\"" + folder + "\"") { UseShellExecute = true });
                 }
                 catch (Exception ex) { PostStatus(Lang("打开下载位置失败：" + ex.Message, "Failed to open download folder: " + ex.Message)); }
                 return;
@@ -500,13 +500,13 @@ namespace WebUI.Beta
             {
                 if (job.Completed && File.Exists(job.TargetPath))
                 {
-                    System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("explorer.exe", "/select,\"" + job.TargetPath + "\"") { UseShellExecute = true });
+                    Process.Start(new ProcessStartInfo("explorer.exe", "/select,\"" + job.TargetPath + "\"") { UseShellExecute = true });
                 }
                 else
                 {
                     string folder = Path.GetDirectoryName(job.TargetPath) ?? "";
                     if (folder.Length > 0 && Directory.Exists(folder))
-                        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("explorer.exe", "\"" + folder + "\"") { UseShellExecute = true });
+                        Process.Start(new ProcessStartInfo("explorer.exe", "\"" + folder + "\"") { UseShellExecute = true });
                 }
             }
             catch (Exception ex) { PostStatus(Lang("打开下载位置失败：" + ex.Message, "Failed to open download folder: " + ex.Message)); }

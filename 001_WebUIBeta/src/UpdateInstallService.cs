@@ -476,7 +476,7 @@ namespace WebUI.Beta
             try
             {
                 // Any logging failure is swallowed, so logging never interrupts an install.
-                string logDir = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "DLSSFrameGenEnabler");
+                string logDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DLSSFrameGenEnabler");
                 Directory.CreateDirectory(logDir);
                 File.AppendAllText(Path.Combine(logDir, "update-install.log"), "[" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + "] " + message + Environment.NewLine, Encoding.UTF8);
             }

@@ -33,10 +33,10 @@ internal static class Program
             }
         }
 
-        System.Windows.Forms.MessageBox.Show(
+        MessageBox.Show(
             "未找到主程序。请确认 DFGE.exe 与 WebUI_Beta.exe 位于同一目录，或保持 WinUI 版的 DLSS5+MFG Enable 子目录结构。",
             "DFGE 启动器",
-            System.Windows.Forms.MessageBoxButtons.OK,
-            System.Windows.Forms.MessageBoxIcon.Error);
+            MessageBoxButtons.OK,
+            MessageBoxIcon.Error);
     }
 }

@@ -150,7 +150,7 @@ namespace Feedback
         {
             // Any "zh" culture, such as zh-CN or zh-TW, selects Chinese. Every other culture,
             // including the invariant "" name, selects English.
-            var currentCulture = System.Threading.Thread.CurrentThread.CurrentUICulture.Name;
+            var currentCulture = Thread.CurrentThread.CurrentUICulture.Name;
             if (currentCulture.StartsWith("zh"))
             {
                 currentLang = "zh";
@@ -670,7 +670,7 @@ namespace Feedback
                 // SmtpClient.Send blocks, so it runs on a worker thread. The await resumes on the
                 // UI thread, which lets the status label and message boxes below touch controls
                 // directly.
-                await System.Threading.Tasks.Task.Run(() =>
+                await Task.Run(() =>
                 {
                     using (var client = new SmtpClient(emailConfig.smtpServer, emailConfig.smtpPort))
                     {
