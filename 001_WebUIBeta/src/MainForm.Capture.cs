@@ -343,7 +343,7 @@ namespace WebUI.Beta
                     return;
                 // A minimized game is restored first so it is visible once brought forward.
                 if (IsIconic(gameHwnd))
-                    ShowWindow(gameHwnd, 9); // SW_RESTORE
+                    ShowWindow(gameHwnd, SW_RESTORE);
                 ForceGameForeground(gameHwnd);
             }
             catch { }
@@ -449,8 +449,8 @@ namespace WebUI.Beta
                     if (start.Ok)
                     {
                         _captureWindowMinimized = true;
-                    WindowState = FormWindowState.Minimized;
-                    _captureLifecycleTimer.Start();
+                        WindowState = FormWindowState.Minimized;
+                        _captureLifecycleTimer.Start();
                         _ = ForceGameForegroundAfterDelay(target);
                     }
                 }

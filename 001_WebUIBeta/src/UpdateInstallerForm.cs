@@ -43,7 +43,7 @@ internal sealed class UpdateInstallerForm : Form
 
     internal static bool IsInstallRequest(string[] args)
     {
-        return args.Length > 0 && string.Equals(args[0], "--update-install", StringComparison.OrdinalIgnoreCase);
+        return args.Length > 0 && string.Equals(args[0], UpdateInstallService.InstallerArgument, StringComparison.OrdinalIgnoreCase);
     }
 
     internal static int Run(string[] args)
