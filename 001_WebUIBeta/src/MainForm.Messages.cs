@@ -30,7 +30,7 @@ public partial class MainForm : Form
         catch { return; }
 
         // A message without a type becomes "" and matches no case, so it is ignored.
-        var type = root.TryGetProperty("type", out var tEl) ? tEl.GetString() ?? "" : "";
+        var type = root.TryGetProperty("type", out var typeEl) ? typeEl.GetString() ?? "" : "";
         switch (type)
         {
             case "ready":
@@ -44,7 +44,7 @@ public partial class MainForm : Form
             case "scan": RunScanAsync(); break;
             case "detect": DetectRunningAsync(); break;
             case "openPath":
-                var target = root.TryGetProperty("target", out var oEl) ? oEl.GetString() ?? "" : "";
+                var target = root.TryGetProperty("target", out var targetEl) ? targetEl.GetString() ?? "" : "";
                 OpenPath(target);
                 break;
             case "refresh": RefreshStatusAsync(); break;
@@ -59,16 +59,16 @@ public partial class MainForm : Form
             case "sm86save": SaveSm86(root); break;
             case "sm86reset": ResetSm86(root); break;
             case "action":
-                var op = root.TryGetProperty("op", out var o2) ? o2.GetString() ?? "" : "";
-                var exe = root.TryGetProperty("exe", out var e2) ? e2.GetString() ?? "" : "";
+                var op = root.TryGetProperty("op", out var opEl) ? opEl.GetString() ?? "" : "";
+                var exe = root.TryGetProperty("exe", out var exeEl) ? exeEl.GetString() ?? "" : "";
                 HandleActionAsync(op, exe);
                 break;
             case "dialogResult":
-                var id = root.TryGetProperty("id", out var i2) ? i2.GetString() ?? "" : "";
+                var id = root.TryGetProperty("id", out var idEl) ? idEl.GetString() ?? "" : "";
                 // A missing or non-string value becomes null, which every caller treats as the
                 // dialog being dismissed.
-                string? value = root.TryGetProperty("value", out var v2) && v2.ValueKind == JsonValueKind.String
-                    ? v2.GetString() : null;
+                string? value = root.TryGetProperty("value", out var valueEl) && valueEl.ValueKind == JsonValueKind.String
+                    ? valueEl.GetString() : null;
                 CompleteDialog(id, value);
                 break;
             case "setSetting": SetSetting(root); break;

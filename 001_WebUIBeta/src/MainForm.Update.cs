@@ -76,14 +76,14 @@ namespace WebUI.Beta
                 string u = githubEl.GetString() ?? "";
                 if (u.Length > 0) githubUrl = u;
             }
-            if (root.TryGetProperty("github", out var githubEl2))
+            if (root.TryGetProperty("github", out var rootGithubEl))
             {
-                string u = githubEl2.GetString() ?? "";
+                string u = rootGithubEl.GetString() ?? "";
                 if (u.Length > 0) githubUrl = u;
             }
-            if (root.TryGetProperty("downloadUrlGithub", out var githubEl3))
+            if (root.TryGetProperty("downloadUrlGithub", out var downloadUrlGithubEl))
             {
-                string u = githubEl3.GetString() ?? "";
+                string u = downloadUrlGithubEl.GetString() ?? "";
                 if (u.Length > 0) githubUrl = u;
             }
             return githubUrl;
@@ -202,7 +202,7 @@ namespace WebUI.Beta
                 }
                 if (foundIncremental) firstAsset = incrementalAsset;
                 string downloadUrl = firstAsset.TryGetProperty("browser_download_url", out var urlEl) ? urlEl.GetString() ?? "" : "";
-                string fileName = firstAsset.TryGetProperty("name", out var nameEl2) ? nameEl2.GetString() ?? "update.zip" : "update.zip";
+                string fileName = firstAsset.TryGetProperty("name", out var assetNameEl) ? assetNameEl.GetString() ?? "update.zip" : "update.zip";
                 long fileSize = firstAsset.TryGetProperty("size", out var sizeEl) ? sizeEl.GetInt64() : 0;
 
                 if (downloadUrl.Length == 0)
@@ -211,7 +211,7 @@ namespace WebUI.Beta
                     return;
                 }
 
-                string releaseVersion = releaseToDownload.TryGetProperty("tag_name", out var tagEl2) ? tagEl2.GetString() ?? "" : "";
+                string releaseVersion = releaseToDownload.TryGetProperty("tag_name", out var releaseTagEl) ? releaseTagEl.GetString() ?? "" : "";
                 if (releaseVersion.Length == 0) releaseVersion = expectedVersion ?? "";
                 string notes = releaseToDownload.TryGetProperty("body", out var notesEl) ? CleanReleaseNotes(notesEl.GetString() ?? "") : "";
                 string sizeText = fileSize > 0
