@@ -140,8 +140,7 @@ namespace WebUI.Beta
         {
             if (string.IsNullOrWhiteSpace(exePath))
                 return "";
-            string cached;
-            if (_iconCache.TryGetValue(exePath, out cached))
+            if (_iconCache.TryGetValue(exePath, out var cached))
                 return cached;
             string icon = "";
             try { icon = ProcessDetector.GetExeIconDataUrl(exePath); }
@@ -197,14 +196,13 @@ namespace WebUI.Beta
             // selection unchanged.
             if (choice == null || choice == "cancel" || !choice.StartsWith("h", StringComparison.Ordinal))
                 return;
-            long hwnd;
             // The window is matched by numeric value, not by string. If no window matches, sel is
             // null and the reply carries empty or zero fields.
-            if (long.TryParse(choice.Substring(1), out hwnd) && hwnd > 0)
+            if (long.TryParse(choice.Substring(1), out var hwnd) && hwnd > 0)
             {
                 // 传回选中窗口的完整信息，便于前端 UI 直接展示
                 var sel = snapshot.Windows.FirstOrDefault(w =>
-                    { long h; return long.TryParse(w.Hwnd, out h) && h == hwnd; });
+                    long.TryParse(w.Hwnd, out var h) && h == hwnd);
                 PostJson(new
                 {
                     type = "captureWindowSelected",
@@ -246,8 +244,7 @@ namespace WebUI.Beta
         /// </summary>
         private static int GetJsonInt(JsonElement root, string name, int fallback)
         {
-            JsonElement el;
-            if (!root.TryGetProperty(name, out el)) return fallback;
+            if (!root.TryGetProperty(name, out var el)) return fallback;
             int i;
             if (el.ValueKind == JsonValueKind.Number && el.TryGetInt32(out i)) return i;
             if (el.ValueKind == JsonValueKind.String && int.TryParse(el.GetString(), out i)) return i;
@@ -259,12 +256,10 @@ namespace WebUI.Beta
         /// </summary>
         private static bool GetJsonBool(JsonElement root, string name, bool fallback)
         {
-            JsonElement el;
-            if (!root.TryGetProperty(name, out el)) return fallback;
+            if (!root.TryGetProperty(name, out var el)) return fallback;
             if (el.ValueKind == JsonValueKind.True) return true;
             if (el.ValueKind == JsonValueKind.False) return false;
-            int i;
-            if (el.ValueKind == JsonValueKind.Number && el.TryGetInt32(out i)) return i != 0;
+            if (el.ValueKind == JsonValueKind.Number && el.TryGetInt32(out var i)) return i != 0;
             if (el.ValueKind == JsonValueKind.String)
             {
                 string s = el.GetString() ?? "";
@@ -278,8 +273,7 @@ namespace WebUI.Beta
         /// </summary>
         private static long GetJsonLong(JsonElement root, string name, long fallback)
         {
-            JsonElement el;
-            if (!root.TryGetProperty(name, out el)) return fallback;
+            if (!root.TryGetProperty(name, out var el)) return fallback;
             long i;
             if (el.ValueKind == JsonValueKind.Number && el.TryGetInt64(out i)) return i;
             if (el.ValueKind == JsonValueKind.String && long.TryParse(el.GetString(), out i)) return i;
@@ -310,10 +304,9 @@ namespace WebUI.Beta
                     _captureWindowMinimized = true;
                     WindowState = FormWindowState.Minimized;
                     _captureLifecycleTimer.Start();
-                    IntPtr gameHwnd = new IntPtr(hwndValue);
                     // Fire-and-forget is allowed here because the helper catches all of its own
                     // exceptions.
-                    _ = ForceGameForegroundAfterDelay(gameHwnd);
+                    _ = ForceGameForegroundAfterDelay(new IntPtr(hwndValue));
                 }
             }
             catch (Exception ex)
@@ -688,7 +681,6 @@ namespace WebUI.Beta
             var list = new List<object>();
             foreach (var g in gpus)
                 list.Add(new { name = g.Name, series = g.Series, isIntegrated = g.IsIntegrated });
-            var backup = BackupInfo();
             PostJson(new
             {
                 type = "settings",
@@ -705,7 +697,7 @@ namespace WebUI.Beta
                 gpus = list,
                 wallpaperDataUrl = ReadWallpaperDataUrl(),
                 installRoot = _installRoot,
-                backup = backup
+                backup = BackupInfo()
             });
         }
 
