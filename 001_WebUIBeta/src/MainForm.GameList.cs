@@ -4,11 +4,10 @@ using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 using DLSSFrameGenEnabler_WinUI3.Models;
 using DLSSFrameGenEnabler_WinUI3.Services;
-using WinForms = System.Windows.Forms;
 
 namespace WebUI.Beta;
 
-public partial class MainForm : WinForms.Form
+public partial class MainForm : Form
 {
     /// <summary>
     /// Both lists live in the same roaming AppData folder, so the beta list is kept in its own file
@@ -249,7 +248,7 @@ public partial class MainForm : WinForms.Form
 
     private void BeginDragMove()
     {
-        if (_windowMaximized || _windowAnimating || WindowState == WinForms.FormWindowState.Maximized) return;
+        if (_windowMaximized || _windowAnimating || WindowState == FormWindowState.Maximized) return;
         try { WriteLog("drag start"); } catch { }
         // Mouse capture must be released before the system can take over the drag.
         ReleaseCapture();
@@ -262,17 +261,17 @@ public partial class MainForm : WinForms.Form
         if (_windowAnimating) return;
         if (!_settings.EnableAnimation)
         {
-            if (WindowState == WinForms.FormWindowState.Maximized) { WindowState = WinForms.FormWindowState.Normal; _windowMaximized = false; return; }
+            if (WindowState == FormWindowState.Maximized) { WindowState = FormWindowState.Normal; _windowMaximized = false; return; }
             if (_windowMaximized) { Bounds = _windowRestoreBounds; _windowMaximized = false; return; }
             _windowRestoreBounds = Bounds;
             // WorkingArea leaves out the taskbar, unlike a native maximize.
-            Bounds = WinForms.Screen.FromControl(this).WorkingArea;
+            Bounds = Screen.FromControl(this).WorkingArea;
             _windowMaximized = true;
             return;
         }
         // A natively maximized window is treated as our maximized state, and its RestoreBounds
         // becomes the target to animate back to.
-        if (WindowState == WinForms.FormWindowState.Maximized)
+        if (WindowState == FormWindowState.Maximized)
         {
             _windowMaximized = true;
             _windowRestoreBounds = RestoreBounds;
@@ -284,13 +283,13 @@ public partial class MainForm : WinForms.Form
         }
         // Saved before animating, so a restore returns to the exact pre-maximize rectangle.
         _windowRestoreBounds = Bounds;
-        AnimateWindowTo(WinForms.Screen.FromControl(this).WorkingArea, true);
+        AnimateWindowTo(Screen.FromControl(this).WorkingArea, true);
     }
 
     private void AnimateWindowTo(Rectangle target, bool toMaximized)
     {
         // The animation drives Bounds directly, so the window must be in Normal state first.
-        if (WindowState != WinForms.FormWindowState.Normal) WindowState = WinForms.FormWindowState.Normal;
+        if (WindowState != FormWindowState.Normal) WindowState = FormWindowState.Normal;
         // When there is nothing to move, only the flag is updated and the timer never starts.
         if (Bounds == target)
         {
@@ -328,7 +327,7 @@ public partial class MainForm : WinForms.Form
     }
 
     // 关闭时通知后台下载取消（不等待，关窗不能卡 UI），再停止动画、捕获宿主并释放 WebView2。
-    protected override void OnFormClosed(WinForms.FormClosedEventArgs e)
+    protected override void OnFormClosed(FormClosedEventArgs e)
     {
         try { var j = _downloadJob; if (j != null) { j.Cancelled = true; j.ReadCts?.Cancel(); } } catch { }
         try { _windowAnimTimer.Stop(); _windowAnimTimer.Dispose(); } catch { }
